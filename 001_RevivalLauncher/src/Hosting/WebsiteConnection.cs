@@ -1,0 +1,113 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace RevivalLauncher.Hosting;
+
+internal sealed class WebsiteConnection : IAsyncDisposable
+{
+    /// <summary>
+    /// Largest UDP payload over IPv4: 65535 minus 20 IP header bytes minus 8 UDP header bytes.
+    /// </summary>
+    private const int Maximum = 65507;
+    private readonly IPEndPoint game;
+    public int Port => ((IPEndPoint) local.Client.LocalEndPoint!).Port;
+    public int ClientPort => game.Port;
+
+    private readonly LegacyWebSocket web = new() { KeepAlive = TimeSpan.FromSeconds(20) };
+
+    private readonly UdpClient local =
+        new(new IPEndPoint(IPAddress.Loopback, 0));
+
+    private readonly CancellationTokenSource stop = new();
+    public Task Completion { get; private set; } = TaskEx.CompletedTask;
+
+    private WebsiteConnection()
+    {
+        // This picks a free loopback port and releases it at once. That port becomes the only
+        // sender Upload accepts.
+        using var browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        game = (IPEndPoint) browser.Client.LocalEndPoint!;
+    }
+
+    public static async Task<WebsiteConnection> OpenAsync(Uri site, string token)
+    {
+        WebsiteConnection connection = new();
+
+        try
+        {
+            connection.Completion = connection.Pump();
+            Task open = connection.web.Open(site, token);
+            // If the pump ends first, awaiting the open reports its outcome.
+            if (await TaskEx.WhenAny(connection.Completion, open) != open) await open;
+            return connection;
+        }
+        catch (Exception failure)
+        {
+            try
+            {
+                await connection.DisposeAsync();
+            }
+            catch (Exception closeFailure) when (closeFailure is not OutOfMemoryException)
+            {
+            }
+
+            // Cleanup failures are dropped so the original failure is the one reported.
+            throw CloseLauncher.Site(failure);
+        }
+    }
+
+    private async Task Pump()
+    {
+        Task upload = Upload(), download = Download();
+        await TaskEx.WhenAny(upload, download);
+
+        // Whichever direction ends first stops the other. Aborting unblocks a pending web socket
+        // receive.
+        stop.Cancel();
+        web.Abort();
+        try
+        {
+            await TaskEx.WhenAll(upload, download);
+        }
+        catch (Exception failure) when (failure is OperationCanceledException or ObjectDisposedException or System.Net.Sockets.SocketException or System.IO.IOException)
+        {
+        }
+    }
+
+    private async Task Upload()
+    {
+        while (!stop.IsCancellationRequested)
+        {
+            UdpReceiveResult received = await local.ReceiveAsync(stop.Token);
+            // Datagrams from any other local sender are dropped.
+            if (!received.RemoteEndPoint.Equals(game)) continue;
+            await web.SendBinaryAsync(received.Buffer, received.Buffer.Length, stop.Token);
+        }
+    }
+
+    private async Task Download()
+    {
+        byte[] buffer = new byte[Maximum];
+        while (!stop.IsCancellationRequested)
+        {
+            int length = await web.ReceiveBinaryAsync(buffer, stop.Token);
+            // A negative length marks the web socket closing. Returning here ends the pump.
+            if (length < 0) return;
+            await local.SendAsync(buffer, length, game, stop.Token);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        stop.Cancel();
+        web.Abort();
+        // Both loops must finish before the socket they use is closed.
+        await Completion;
+        local.Close();
+        web.Dispose();
+        stop.Dispose();
+    }
+}
