@@ -440,6 +440,10 @@ namespace RevivalLauncher
 			catch { }
 		}
 
+		public Task<System.Drawing.Bitmap> Render(LauncherSettings settings, SiteClient.Outfit outfit, long placeId, string revision) => throw new NotImplementedException("issue 11");
+
+		public Task<System.Drawing.Bitmap> Thumbnail(LauncherSettings settings, string kind, string name, string client) => throw new NotImplementedException("issue 11");
+
 		private static int GetFreePort()
 		{
 			// Port 0 makes the system choose a free loopback port. The port is released again

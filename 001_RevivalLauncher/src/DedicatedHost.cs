@@ -54,6 +54,8 @@ namespace RevivalLauncher
 			public string Text { get; set; } = "";
 		}
 
+		public static void Run(string path) => throw new NotImplementedException("issue 8");
+
 		/// <summary>The host's setup, as stored in its JSON file.</summary>
 		public sealed class Config
 		{

@@ -35,7 +35,7 @@ namespace RevivalLauncher
 			Dictionary<string, string> env = settings.PlayEnvironment();
 			return Shown(settings, client.Launch(settings, settings.BaseUrl, script,
 				map is null ? null : MapLibrary.Prepare(map), ProcessWindowStyle.Normal, env,
-				settings.LowLatencyInput, settings.FreeCursor, hidden: false, game2007Source: null), name, "Playing solo (" + YearName(client) + ")");
+				settings.LowLatencyInput, settings.FreeCursor), name, "Playing solo (" + YearName(client) + ")");
 		}
 
 		/// <remarks>

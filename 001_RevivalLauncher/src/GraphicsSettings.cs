@@ -56,6 +56,8 @@ public static class GraphicsSettings
 		props.Add(new XElement(type, new XAttribute("name", name), value));
 	}
 
+	public static void Apply(LauncherSettings settings, ClientProfile client) => throw new NotImplementedException("issue 9");
+
 	static XDocument NewDocument() =>
 		new(new XElement("roblox",
 			new XAttribute(XNamespace.Xmlns + "xmime", "http://www.w3.org/2005/05/xmlmime"),

@@ -160,6 +160,8 @@ namespace RevivalLauncher
             return AppDomain.CurrentDomain.BaseDirectory;
         }
 
+        public static string Quote(string text) => throw new NotImplementedException("issue 11");
+
         public static LauncherSettings Load()
         {
             try

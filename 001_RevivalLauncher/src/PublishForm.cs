@@ -38,9 +38,9 @@ internal sealed partial class PublishForm : Form
         var choices = new List<string>();
         // The 2007 and 2010 clients are listed only when their profile exists and is patched; 2008
         // and 2009M are always offered.
-        if (ClientProfile.Find("2007", require: false)?.IsPatched(settings) == true) choices.Add("2007");
+        if (ClientProfile.Find("2007", allowBeta: false)?.IsPatched(settings) == true) choices.Add("2007");
         choices.Add("2008"); choices.Add("2009M");
-        if (ClientProfile.Find("2010", require: false)?.IsPatched(settings) == true) choices.Add("2010");
+        if (ClientProfile.Find("2010", allowBeta: false)?.IsPatched(settings) == true) choices.Add("2010");
         // A requested year that is not among the choices, such as an unpatched 2010, falls back to
         // 2008.
         client.Items.AddRange(choices.ToArray()); client.SelectedItem = client.Items.Contains(year) ? year : "2008";

@@ -5,7 +5,7 @@ using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using DedicatedHost;
+using static RevivalLauncher.DedicatedHost;
 
 namespace RevivalLauncher
 {
@@ -43,7 +43,7 @@ namespace RevivalLauncher
                                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
                                 // The lease from the taken job goes back with the result so the
                                 // site can match the upload to this worker's claim.
-                                HttpResponseMessage response = await http.PutAsync(config.siteUrl + "/api/render/worker/complete?id=" + work.Id + "&lease=" + Uri.EscapeDataString(work.Lease), content);
+                                HttpResponseMessage response = await http.PutAsync(config.SiteUrl + "/api/render/worker/complete?id=" + work.Id + "&lease=" + Uri.EscapeDataString(work.Lease), content);
                                 // A non-success status throws into the failure path, which then
                                 // reports the job as failed under the same id and lease.
                                 response.EnsureSuccessStatusCode();
@@ -59,7 +59,7 @@ namespace RevivalLauncher
                                         var content = new StringContent(error.Message);
                                         // The failure report is best effort; any exception here is
                                         // swallowed so one bad job cannot stop the worker.
-                                        await http.PostAsync(config.siteUrl + "/api/render/worker/complete?id=" + work.Id + "&lease=" + Uri.EscapeDataString(work.Lease) + "&status=failed", content);
+                                        await http.PostAsync(config.SiteUrl + "/api/render/worker/complete?id=" + work.Id + "&lease=" + Uri.EscapeDataString(work.Lease) + "&status=failed", content);
                                     }
                                     catch { }
                                 }
@@ -98,7 +98,7 @@ namespace RevivalLauncher
                                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
                                 // place=0 is sent only when the job has no positive place id; the
                                 // thumbnail id is escaped here, unlike the avatar id.
-                                string url = config.siteUrl + "/api/render/thumb/worker/complete?id=" + Uri.EscapeDataString(thumb.Id) + "&lease=" + Uri.EscapeDataString(thumb.Lease) + (thumb.PlaceId > 0 ? "" : "&place=0");
+                                string url = config.SiteUrl + "/api/render/thumb/worker/complete?id=" + Uri.EscapeDataString(thumb.Id) + "&lease=" + Uri.EscapeDataString(thumb.Lease) + (thumb.PlaceId > 0 ? "" : "&place=0");
                                 HttpResponseMessage response = await http.PutAsync(url, content);
                                 response.EnsureSuccessStatusCode();
                                 log("Completed thumbnail " + thumb.Id + " in " + watch.ElapsedMilliseconds + "ms.");
@@ -111,7 +111,7 @@ namespace RevivalLauncher
                                     try
                                     {
                                         var content = new StringContent(error.Message);
-                                        await http.PostAsync(config.siteUrl + "/api/render/thumb/worker/complete?id=" + Uri.EscapeDataString(thumb.Id) + "&lease=" + Uri.EscapeDataString(thumb.Lease) + "&status=failed", content);
+                                        await http.PostAsync(config.SiteUrl + "/api/render/thumb/worker/complete?id=" + Uri.EscapeDataString(thumb.Id) + "&lease=" + Uri.EscapeDataString(thumb.Lease) + "&status=failed", content);
                                     }
                                     catch { }
                                 }

@@ -105,7 +105,7 @@ internal static class Updater
         using (HttpClient client = NewClient())
         {
             HttpResponseMessage response = await client.GetAsync(Site + "/api/launcher/update" + (Beta ? "?channel=beta" : ""), cancel);
-            return ParseRelease(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+            return ParseRelease(await response.EnsureSuccess().Content.ReadAsStringAsync());
         }
     }
 
@@ -267,7 +267,7 @@ internal static class Updater
         using (HttpClient client = NewClient())
         using (HttpResponseMessage response = await client.GetAsync(Site + url + "?v=" + Uri.EscapeDataString(version), HttpCompletionOption.ResponseHeadersRead, cancel))
         {
-            response.EnsureSuccessStatusCode();
+            response.EnsureSuccess();
             using (Stream input = await response.Content.ReadAsStreamAsync())
             using (FileStream output = new FileStream(archive, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1048576, true))
             {

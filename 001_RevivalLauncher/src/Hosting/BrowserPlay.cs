@@ -15,7 +15,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Revival.Content;
-using static SiteClient;
+using static RevivalLauncher.SiteClient;
 
 namespace RevivalLauncher.Hosting;
 
@@ -114,7 +114,7 @@ internal sealed partial class BrowserPlay : IDisposable
                 ["LEGACYBLOX_STREAM_FPS"] = hello.Fps.ToString(),
                 ["LEGACYBLOX_STREAM_AA"] = hello.Antialias.ToString(),            // anti-aliasing as the viewer asked for it
                 ["LEGACYBLOX_STREAM_SOUND"] = hello.Sound ? "1" : "0",            // no audio made for a player who can't hear it
-            }, waitForWindow: true);
+            });
         Process? encoder = null, soundEncoder = null;
         ProcessAudio? audio = null;
         try

@@ -9,5 +9,8 @@ namespace RevivalLauncher.Hosting
         /// RegisterAsync throws this with the text after "CLIENT ", trimmed.
         /// </summary>
         public string ServerClient { get; }
+
+        public WrongClientException(string serverClient)
+            : base("This server runs the " + serverClient + " client.") { ServerClient = serverClient; }
     }
 }
