@@ -49,7 +49,6 @@ namespace RevivalLauncher
 
         private void Watch(Form form)
         {
-            MainForm = form;
             form.FormClosed += delegate
             {
                 // The window is being closed on purpose to switch to the other one

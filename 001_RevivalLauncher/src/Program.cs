@@ -183,6 +183,7 @@ namespace RevivalLauncher
             }
             // This is the normal windowed start, reached only when no command-line mode matched.
             DebugLogs.SendLeftovers(LauncherSettings.Load());
+            UriLaunch.Register();
             Application.Run(new LauncherWindows());
             SiteRelay.WaitForGames();
         }

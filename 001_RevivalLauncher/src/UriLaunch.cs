@@ -223,7 +223,7 @@ namespace RevivalLauncher
         }
 
         // Installs/updates the client if it isn't there.
-        static async Task CheckClient(LauncherSettings settings, ClientProfile client, Action<string> progress)
+        internal static async Task CheckClient(LauncherSettings settings, ClientProfile client, Action<string> progress)
         {
             await ClientInstaller.EnsureAsync(settings, client, progress);
             // EnsureAsync returning is not enough. The client must also report itself patched.
@@ -244,7 +244,7 @@ namespace RevivalLauncher
             return (me.UserId, me.Name, SiteClient.Dress(settings.AppearanceFor(client), me.Outfit));
         }
 
-        static string MapFor(LauncherSettings settings, Dictionary<string, string> fields)
+        internal static string MapFor(LauncherSettings settings, Dictionary<string, string> fields)
         {
             string name = fields.GetValueOrDefault("place", "");
             // No place field means null, which SoloAsync shows as a baseplate. A named map that
@@ -359,7 +359,7 @@ namespace RevivalLauncher
                 throw new InvalidOperationException("The game closed while starting. Its diagnostic log was saved in RobloxRevival/logs. Try Play again.");
         }
 
-        static async Task<string> SoloAsync(LauncherSettings settings, ClientProfile client, Dictionary<string, string> fields, bool studio, Action<string> progress)
+        internal static async Task<string> SoloAsync(LauncherSettings settings, ClientProfile client, Dictionary<string, string> fields, bool studio, Action<string> progress)
         {
             await CheckClient(settings, client, progress);
             string map = MapFor(settings, fields);
@@ -383,10 +383,22 @@ namespace RevivalLauncher
 
         // Join a server by address (host[:port], port 53640 if none is given), registering
         // the player with it first.
-        static async Task<string> JoinAddressAsync(LauncherSettings settings, ClientProfile client, Dictionary<string, string> fields, Action<string> progress)
+        internal static async Task<string> JoinAddressAsync(LauncherSettings settings, ClientProfile client, Dictionary<string, string> fields, Action<string> progress, int place = 0)
         {
             await CheckClient(settings, client, progress);
-            string address = fields.GetValueOrDefault("address", "");
+            var (host, port) = Address(fields.GetValueOrDefault("address", ""));
+            var who = await WhoAsync(settings, client.Year);
+            progress(string.Format("Joining {0}:{1}...", host, port));
+            int gamePort = await RevivalLauncher.Hosting.PlaceQuery.RegisterAsync(
+                host, port, place, who.UserId, client.Year, delegate { progress("Starting the place, just a moment..."); }, null);
+            if (gamePort == 0)
+                throw new InvalidOperationException("The game server didn't answer. Check its address and try again.");
+            GameJoin.Launch(settings, client, host, port, gamePort, who.UserId, who.Name, who.Outfit, false, null);
+            return string.Format("Joining {0}:{1}!", host, port);
+        }
+
+        internal static (string Host, int Port) Address(string address)
+        {
             int colon = address.LastIndexOf(':');
             // A colon at index 0 is not treated as a separator, so the whole text becomes the host
             // and fails the HostName check.
@@ -398,14 +410,7 @@ namespace RevivalLauncher
             // ':') never pass.
             if (!HostName().IsMatch(host))
                 throw new ArgumentException("That server address doesn't look right.");
-            var who = await WhoAsync(settings, client.Year);
-            progress(string.Format("Joining {0}:{1}...", host, port));
-            int gamePort = await RevivalLauncher.Hosting.PlaceQuery.RegisterAsync(
-                host, port, 0, who.UserId, client.Year, delegate { progress("Starting the place, just a moment..."); }, null);
-            if (gamePort == 0)
-                throw new InvalidOperationException("The game server didn't answer. Check its address and try again.");
-            GameJoin.Launch(settings, client, host, port, gamePort, who.UserId, who.Name, who.Outfit, false, null);
-            return string.Format("Joining {0}:{1}!", host, port);
+            return (host, port);
         }
     }
 }
