@@ -88,9 +88,9 @@ namespace RevivalLauncher
                         case "pants": settings.Appearance.Pants = pieces[1]; break;
                     }
                 }
-            // The first client profile drives the preview, so the order of ClientProfile.All
-            // decides which client is shown.
-            using (var form = new CustomizeForm(settings, ClientProfile.All[0], settings.PlayerName))
+            // The 2008 client drives the preview: it edits settings.Appearance, the look changed
+            // above and written out again below.
+            using (var form = new CustomizeForm(settings, ClientProfile.Find("2008"), settings.PlayerName))
             {
                 form.StartPosition = FormStartPosition.Manual;
                 form.Location = new Point(-20000, -20000);
