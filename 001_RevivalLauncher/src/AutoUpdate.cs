@@ -23,7 +23,9 @@ namespace RevivalLauncher;
 /// </summary>
 static class AutoUpdate
 {
-  const string Origin = "https://launcher.example";
+  const string DefaultOrigin = "https://launcher.example";
+  // WELMEVO_UPDATE_SITE points the update at another site (a local one for testing).
+  static string Origin => (Environment.GetEnvironmentVariable("WELMEVO_UPDATE_SITE") is { Length: > 0 } site ? site : DefaultOrigin).TrimEnd('/');
   const string UpdaterName = "TalriVia Updater.exe";
 
   // Beta builds use their own channel, and the download needs the user's sign-in token.

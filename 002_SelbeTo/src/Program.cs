@@ -227,9 +227,10 @@ namespace SelbeTo
                 Updater.Log("Installed " + release.Version);
                 Finish($"TalriVia {release.Version} is installed!");
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (stop.IsCancellationRequested)
             {
-                // FormClosing restarts the old game unless it already did so.
+                // Only closing the window comes here; an HttpClient timeout goes on to the catch
+                // below. FormClosing restarts the old game unless it already did so.
             }
             catch (Exception e)
             {
@@ -247,7 +248,9 @@ namespace SelbeTo
                     ? "Couldn't reach the TalriVia website. Check your internet connection."
                     : e.Message;
                 // Keeps the bar where the failure happened so the user can see which step failed.
-                Show(message, bar.Value);
+                // Progress reports are posted to this thread, so one sent just before the failure
+                // would land after a direct Show and hide the message; this is queued behind it.
+                BeginInvoke((Action)(() => Show(message, bar.Value)));
                 retry.Visible = true;
                 cancel.Enabled = true;
                 cancel.Text = "Skip";

@@ -22,11 +22,20 @@ namespace SelbeTo;
 /// </summary>
 internal static class Updater
 {
+    public const string DefaultSite = "https://launcher-site.example";
     /// <summary>
     /// Every download and API request is built as this base plus a site-relative path, so the
     /// server can never redirect the updater to a different host through the update details.
+    /// WELMEVO_UPDATE_SITE, when set, replaces DefaultSite (a local site for testing).
     /// </summary>
-    public const string Site = "https://launcher-site.example";
+    public static string Site
+    {
+        get
+        {
+            string site = Environment.GetEnvironmentVariable("WELMEVO_UPDATE_SITE");
+            return (string.IsNullOrEmpty(site) ? DefaultSite : site).TrimEnd('/');
+        }
+    }
     public const string SelfName = "TalriVia Updater.exe";
     public const string LauncherName = "TalriVia.exe";
     public const string OldLauncherName = "WelmeVo.exe";
