@@ -249,8 +249,9 @@ namespace SelbeTo
                     : e.Message;
                 // Keeps the bar where the failure happened so the user can see which step failed.
                 // Progress reports are posted to this thread, so one sent just before the failure
-                // would land after a direct Show and hide the message; this is queued behind it.
-                BeginInvoke((Action)(() => Show(message, bar.Value)));
+                // would land after the message and hide it; yielding first lets them through.
+                await Task.Yield();
+                Show(message, bar.Value);
                 retry.Visible = true;
                 cancel.Enabled = true;
                 cancel.Text = "Skip";
