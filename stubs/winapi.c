@@ -5,7 +5,8 @@
  * libuser32.so, found through LD_LIBRARY_PATH. Each function does the plain Linux work its
  * callers need; the window functions see no game windows, since none exist here.
  *
- * Strings arrive as UTF-16 (CharSet.Unicode), handles as pointers, BOOL as a 32-bit int.
+ * Strings arrive as UTF-16 (CharSet.Unicode), handles as pointers, BOOL as a 32-bit int. A Windows
+ * error code goes into errno, which Mono hands back as Marshal.GetLastWin32Error.
  */
 #define _GNU_SOURCE
 #include <errno.h>
