@@ -86,6 +86,10 @@ namespace RevivalLauncher
 			public int MaxPlayers { get; set; } = 4;
 			public int MaxGuests { get; set; } = 4;
 			public string Ffmpeg { get; set; } = "C:\\WelmeVo\\ffmpeg\\ffmpeg.exe";
+
+			/// <summary>Browser play as this section sets it up; the website's hellos must carry the host key.</summary>
+			internal Hosting.BrowserPlay Start(LauncherSettings settings, string hostKey, Action<string> log) =>
+				new Hosting.BrowserPlay(new Hosting.BrowserPlay.Options(settings, Port, MaxPlayers, hostKey, Ffmpeg, log, MaxGuests));
 		}
 
 		/// <summary>
