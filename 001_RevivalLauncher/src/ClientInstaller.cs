@@ -461,9 +461,10 @@ namespace RevivalLauncher
             if (relative.Contains(":") || relative.StartsWith("/"))
                 throw new InvalidDataException("Bad file name " + relative);
             // The trailing backslash makes the prefix test below compare whole folder names, so a
-            // sibling such as "cache2" never passes for "cache". Path.GetFullPath also collapses
+            // sibling such as "cache2" never passes for "cache"; it goes through Path.GetFullPath
+            // like the entry, so both take the same form. Path.GetFullPath also collapses
             // any ".." in the entry, so an entry that climbs out of the folder fails the test.
-            var root = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+            var root = Path.GetFullPath(folder.TrimEnd('\\') + "\\");
             var full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', '\\')));
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Bad file name " + relative);

@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using RevivalLauncher;
+
+// Installs 2008 through EnsureAsync from the stand-in site, hosted here, into a root and cache of the test's own.
+public sealed class ClientInstallerTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "talrivia-install-" + Guid.NewGuid().ToString("N"));
+    readonly StubSite.Site site;
+    readonly LauncherSettings settings;
+    readonly ClientProfile client = ClientProfile.Find("2008");
+
+    public ClientInstallerTests()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var data = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(data.FullName, "stubs", "site", "data"))) data = data.Parent;
+        site = StubSite.Site.Start(port, Path.Combine(data.FullName, "stubs", "site", "data"));
+        Environment.SetEnvironmentVariable("WELMEVO_SITE", "http://127.0.0.1:" + port + "/");
+        Environment.SetEnvironmentVariable("WELMEVO_CLIENT_CACHE", Path.Combine(folder, "cache"));
+        settings = new LauncherSettings { RootFolder = folder };
+    }
+
+    public void Dispose()
+    {
+        site.Stop();
+        Environment.SetEnvironmentVariable("WELMEVO_SITE", null);
+        Environment.SetEnvironmentVariable("WELMEVO_CLIENT_CACHE", null);
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public async Task InstallsAPatchedClientWithItsIconAndMaps()
+    {
+        Assert.True(await ClientInstaller.EnsureAsync(settings, client, _ => { }));
+        var installed = settings.ClientFolder(client);
+        Assert.True(client.IsPatched(settings));
+        Assert.True(File.Exists(Path.Combine(installed, client.ExeName)));
+        Assert.True(File.Exists(Path.Combine(installed, "revival", "web", "images", "game.ico")));
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(folder, "maps", "2008"), "*.rbxl"));
+    }
+
+    [Fact]
+    public async Task APackNotMatchingItsHashIsRefusedAndNothingIsLeftHalfBuilt()
+    {
+        site.Downloads[site.Downloads.Keys.Single(k => k.StartsWith("packs/"))] = new byte[] { 1, 2, 3 };
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => ClientInstaller.EnsureAsync(settings, client, _ => { }));
+        Assert.Contains("arrived damaged", refused.Message);
+        Assert.False(Directory.Exists(settings.ClientFolder(client)));
+        Assert.False(Directory.Exists(settings.ClientFolder(client) + ".new"));
+    }
+}
