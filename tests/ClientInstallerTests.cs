@@ -13,6 +13,7 @@ public sealed class ClientInstallerTests : IDisposable
     readonly StubSite.Site site;
     readonly LauncherSettings settings;
     readonly ClientProfile client = ClientProfile.Find("2008");
+    readonly string? siteBefore = Environment.GetEnvironmentVariable("WELMEVO_SITE");
 
     public ClientInstallerTests()
     {
@@ -31,7 +32,7 @@ public sealed class ClientInstallerTests : IDisposable
     public void Dispose()
     {
         site.Stop();
-        Environment.SetEnvironmentVariable("WELMEVO_SITE", null);
+        Environment.SetEnvironmentVariable("WELMEVO_SITE", siteBefore);
         Environment.SetEnvironmentVariable("WELMEVO_CLIENT_CACHE", null);
         Directory.Delete(folder, true);
     }
