@@ -95,14 +95,14 @@ namespace RevivalLauncher
 		}
 
 		/// <summary>Any free UDP port — a bind to port 0 asks the OS for one.</summary>
-		private static int FreeUdpPort()
+		internal static int FreeUdpPort()
 		{
 			// Binding only to loopback keeps the probe off other interfaces.
 			using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
 			return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
 		}
 
-		private static bool UdpPortInUse(int port) =>
+		internal static bool UdpPortInUse(int port) =>
 			IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners()
 				.Any(e => e.Port == port);
 

@@ -148,7 +148,7 @@ namespace RevivalLauncher {
             } catch { session.Dispose(); return null; }
             finally { session.CurrentJob=null; session.Gate.Release(); }
         }
-        private sealed class WarmHttpServer : IDisposable {
+        internal sealed class WarmHttpServer : IDisposable {
             private readonly TcpListener listener;
             private readonly Func<string,string> handler;
             public int Port { get; }

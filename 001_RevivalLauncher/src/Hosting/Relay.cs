@@ -102,8 +102,11 @@ namespace RevivalLauncher.Hosting
                 }
             return 0;
         }
+        // A player silent past IdleTimeout has left, though CleanupLoop keeps its session while
+        // the registration is young.
         public int PlayersOn(int jobPort) =>
-            sessions.Values.Count(s => s.JobPort == jobPort);
+            sessions.Values.Count(s => s.JobPort == jobPort &&
+                                       DateTime.UtcNow - s.LastSeen <= IdleTimeout);
 
         /// <summary>
         /// Whether the connection behind the given job-side port comes from this
