@@ -188,7 +188,7 @@ namespace RevivalLauncher.Hosting
                     ["MAXPLAYERS"] = LuaScript.Int(options.MaxPlayers, 1, int.MaxValue),
                     ["BASEPLATE"] = map is null ? "true" : "false",
                     ["BANNED"] = "{" + string.Join(",", options.BannedIds) + "}",
-                    ["SERVICEURL"] = $"http://127.0.0.1:{service.Port}/{job.Id}/",
+                    ["SERVICEURL"] = $"http://127.0.0.1:{service.Port}/",
                     ["JOBID"] = job.Id,
                     ["PUBLICPORT"] = LuaScript.Int(options.Port, 1, 65535),
                     ["BANJOB"] = job.IsBanJob ? "true" : "false"
@@ -251,24 +251,15 @@ namespace RevivalLauncher.Hosting
         }
 
         /// <summary>
-        /// Answers a job's host script, which loads SERVICEURL plus one of: "next" (the next Lua from
-        /// Execute), "user?port=N" (the proven player id on job-side port N, or 0), "local?port=N"
-        /// (whether that player plays on this machine) or "ban?port=N" (sends that player to the
-        /// ban job). Each answer is a Lua chunk.
+        /// The host script loads SERVICEURL?job=JOBID now and then and runs the Lua chunk it gets:
+        /// the next script Execute queued for that job.
         /// </summary>
         string Serve(string path)
         {
-            string[] parts = path.Split(new[] { '/', '?', '=' }, StringSplitOptions.RemoveEmptyEntries);
-            Job? job = GetAllJobs().FirstOrDefault(j => parts.Length > 1 && j.Id == parts[0]);
-            int.TryParse(parts.Length > 3 ? parts[3] : "", out int port);
-            switch (job == null ? "" : parts[1])
-            {
-                case "next": return job!.Scripts.TryDequeue(out string? lua) ? lua : "return nil";
-                case "user": return "return " + relay.VerifiedUser(port);
-                case "local": return relay.IsLocal(port) ? "return true" : "return false";
-                case "ban": return relay.RouteToBan(port) ? "return true" : "return false";
-                default: return "return nil";
-            }
+            int at = path.IndexOf("job=", StringComparison.Ordinal);
+            string id = at < 0 ? "" : path.Substring(at + 4);
+            Job? job = GetAllJobs().FirstOrDefault(j => j.Id == id);
+            return job != null && job.Scripts.TryDequeue(out string? lua) ? lua : "return nil";
         }
 
         public void Dispose()
