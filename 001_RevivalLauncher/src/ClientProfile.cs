@@ -440,9 +440,35 @@ namespace RevivalLauncher
 			catch { }
 		}
 
-		public Task<System.Drawing.Bitmap> Render(LauncherSettings settings, SiteClient.Outfit outfit, long placeId, string revision) => throw new NotImplementedException("issue 11");
+		/// <summary>
+		/// A render job's picture: the place when the job names one (from the copy the published-places
+		/// sync keeps), else the outfit worn over this year's look. Throws when no picture came.
+		/// </summary>
+		public async Task<System.Drawing.Bitmap> Render(LauncherSettings settings, SiteClient.Outfit outfit, long placeId, string revision)
+		{
+			if (placeId < 1)
+				return await AvatarRenderer.RenderAsync(settings, this, SiteClient.Dress(settings.AppearanceFor(Year), outfit), true)
+					?? throw new InvalidOperationException("render failed");
+			var output = Path.Combine(Path.GetTempPath(), "legacyblox-render-" + Guid.NewGuid().ToString("N") + ".png");
+			try
+			{
+				if (!await PlaceRenderer.RenderAsync(Path.Combine(settings.MapsFolder, "published", placeId + "-" + revision), output, Year, settings))
+					throw new InvalidOperationException("render failed");
+				// A copy, so the file can go.
+				using (var saved = new System.Drawing.Bitmap(output)) return new System.Drawing.Bitmap(saved);
+			}
+			finally { File.Delete(output); }
+		}
 
-		public Task<System.Drawing.Bitmap> Thumbnail(LauncherSettings settings, string kind, string name, string client) => throw new NotImplementedException("issue 11");
+		/// <summary>
+		/// An item's picture, from the 2008 client's catalogue whatever the job's client. A first try
+		/// that had to fetch the item from the website leaves its picture in the cache for the second.
+		/// </summary>
+		public async Task<System.Drawing.Bitmap> Thumbnail(LauncherSettings settings, string kind, string name, string client)
+		{
+			return await CatalogItemRenderer.RenderAsync(settings, kind, name) ?? await CatalogItemRenderer.RenderAsync(settings, kind, name)
+				?? throw new FileNotFoundException("There is no picture of " + kind + " " + name + ".");
+		}
 
 		private static int GetFreePort()
 		{

@@ -160,7 +160,16 @@ namespace RevivalLauncher
             return AppDomain.CurrentDomain.BaseDirectory;
         }
 
-        public static string Quote(string text) => throw new NotImplementedException("issue 11");
+        /// <summary>
+        /// The text as one command-line value: bare when it has no space, tab or quote, else in
+        /// quotes with inner quotes escaped, so "a b" becomes "\"a b\"".
+        /// </summary>
+        public static string Quote(string text)
+        {
+            return text.Length > 0 && text.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
+                ? text
+                : "\"" + text.Replace("\"", "\\\"") + "\"";
+        }
 
         public static LauncherSettings Load()
         {

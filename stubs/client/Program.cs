@@ -1,8 +1,8 @@
 // Stand-in for the game client (ClientProfile.ExeName in <root>/clients/<FolderName>). It runs no Lua:
 // it reads the template name and the fields from the -script text (the contract LuaScript's templates
 // follow) and does the observable part of it: a host answers UDP on PORT, a join sends a hello
-// from CLIENTPORT to IP:PORT, LEGACYBLOX_RENDER gets a top-down PNG of the place. It prints one line
-// per thing it did and otherwise stays up until killed.
+// from CLIENTPORT to IP:PORT, LEGACYBLOX_RENDER gets a top-down PNG of the place, -scanAssets writes the
+// fittings file and ends. It prints one line per thing it did and otherwise stays up until killed.
 using System.Drawing;
 using System.Globalization;
 using System.Net;
@@ -21,6 +21,7 @@ internal static class Program
 		for (var i = 0; i < args.Length; i++)
 		{
 			if (args[i] == "-script" && i + 1 < args.Length) script = args[++i];
+			else if (args[i] == "-scanAssets" && i + 1 < args.Length) { Scan(args[++i]); return; }
 			else place = args[i];
 		}
 		var template = script == null ? null : Regex.Match(script, @"-- (solo|host|join|place_render|preview|warm_render)\r?$", RegexOptions.Multiline).Groups[1].Value;
@@ -33,6 +34,21 @@ internal static class Program
 		if (template == "host") Host(int.Parse(Field(script!, "PORT")!, CultureInfo.InvariantCulture));
 		else if (template == "join") Join(script!);
 		Thread.Sleep(Timeout.Infinite);
+	}
+
+	/// <summary>
+	/// An asset scan, "-scanAssets fittings,asset": writes the fittings file in the client folder
+	/// naming the asset picture and its size, then ends.
+	/// </summary>
+	private static void Scan(string value)
+	{
+		var comma = value.IndexOf(',');
+		var fittings = value.Substring(0, comma);
+		var asset = value.Substring(comma + 1).Trim('"');
+		using (var picture = new Bitmap(asset))
+			new XDocument(new XElement("Fittings", new XElement("Asset",
+				new XAttribute("file", asset), new XAttribute("width", picture.Width), new XAttribute("height", picture.Height)))).Save(fittings);
+		Console.WriteLine("scan: wrote " + Path.GetFullPath(fittings) + " for " + asset);
 	}
 
 	/// <summary>The value of the first <c>local NAME = value</c> line, with a Lua string unquoted.</summary>
