@@ -309,7 +309,9 @@ internal sealed class MainForm : Form
             var year = (ClientProfile)hostClient.SelectedItem;
             await UriLaunch.CheckClient(settings, year, Say);
             var maps = settings.HostPlaces.Select(name => UriLaunch.MapFor(settings, new() { ["place"] = name })).ToList();
-            var hosting = new GameService(new GameService.Options(year, settings, settings.HostPort, settings.MaxPlayers, settings.BannedIds));
+            // Listed on the website under its first place's name.
+            var hosting = new GameService(new GameService.Options(year, settings, settings.HostPort, settings.MaxPlayers, settings.BannedIds)
+            { SiteName = settings.ListServersOnSite ? (maps.FirstOrDefault() is { } first ? MapLibrary.DisplayName(first) : "Baseplate") : null });
             hosting.Log += line => BeginInvoke(new Action(() => hostLog.AppendText(line + Environment.NewLine)));
             try { hosting.Host(maps); }
             catch { hosting.Dispose(); throw; }
