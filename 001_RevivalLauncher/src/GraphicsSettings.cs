@@ -56,7 +56,28 @@ public static class GraphicsSettings
 		props.Add(new XElement(type, new XAttribute("name", name), value));
 	}
 
-	public static void Apply(LauncherSettings settings, ClientProfile client) => throw new NotImplementedException("issue 9");
+	/// <summary>
+	/// Writes the graphics choices into the client's settings file before it starts, keeping what
+	/// else the client saved there. A choice that isn't on its list gets the list's first entry.
+	/// </summary>
+	public static void Apply(LauncherSettings settings, ClientProfile client)
+	{
+		string path = Path.Combine(settings.ClientFolder(client), "GlobalSettings_4.xml");
+		XDocument document;
+		// A missing or unreadable file is started afresh.
+		try { document = File.Exists(path) ? XDocument.Load(path) : NewDocument(); }
+		catch (System.Xml.XmlException) { document = NewDocument(); }
+		XElement? props = document.Root!.Elements("Item").Where(e => (string?)e.Attribute("class") == "UserGameSettings")
+			.Elements("Properties").FirstOrDefault();
+		if (props is null)
+			document.Root.Add(new XElement("Item", new XAttribute("class", "UserGameSettings"), props = new XElement("Properties")));
+		var (width, height) = FullscreenSize(settings);
+		Set(props, "int", "FullscreenWidth", width.ToString());
+		Set(props, "int", "FullscreenHeight", height.ToString());
+		Set(props, "int", "Antialiasing", (AntialiasingChoices.Contains(settings.Antialiasing) ? settings.Antialiasing : AntialiasingChoices[0]).ToString());
+		Set(props, "string", "Shadows", ShadowChoices.Contains(settings.Shadows) ? settings.Shadows : ShadowChoices[0]);
+		document.Save(path);
+	}
 
 	static XDocument NewDocument() =>
 		new(new XElement("roblox",
