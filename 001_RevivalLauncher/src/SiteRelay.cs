@@ -44,7 +44,9 @@ internal static partial class SiteRelay {
                 while (length < total)
                     if (!Fill(stream, ref data, ref length)) return;
 
-                using HttpRequestMessage request = new(new HttpMethod(start[0]), origin + start[1]);
+                // A HEAD is asked as a GET, so the answer carries the whole body's length.
+                bool head = start[0] == "HEAD";
+                using HttpRequestMessage request = new(head ? HttpMethod.Get : new HttpMethod(start[0]), origin + start[1]);
                 foreach (var (name, value) in headers.Where(h => Forwarded.Contains(h.Name)))
                     request.Headers.TryAddWithoutValidation(name, value);
                 if (size > 0) {
@@ -62,7 +64,7 @@ internal static partial class SiteRelay {
                 using (response) {
                     byte[] body = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                     Answer(stream, (int)response.StatusCode, response.Content.Headers.ContentType?.ToString() ?? "application/octet-stream",
-                        body, start[0] == "HEAD");
+                        body, head);
                 }
             } catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException) {
                 // The game hung up.
