@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using RevivalLauncher;
+using RevivalLauncher.Hosting;
+
+// The dedicated host's config, and the published places it syncs from the stand-in site (hosted
+// here) into an on-demand GameService, seen as players see them: the relay's place list.
+public sealed class DedicatedHostTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "dedicated-" + Guid.NewGuid().ToString("N"));
+
+    public DedicatedHostTests() => Directory.CreateDirectory(folder);
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public void ConfigKeysLeftOutGetTheirDefaults()
+    {
+        string path = Path.Combine(folder, "host.json");
+        File.WriteAllText(path, "{ \"Port\": 1234, \"OtherYears\": { \"2009M\": 1235 } }");
+        DedicatedHost.Config config = DedicatedHost.Load(path);
+        Assert.Equal(1234, config.Port);
+        Assert.Equal(1235, config.OtherYears["2009M"]);
+        Assert.Equal(("2008", 20, 60, true, "http://localhost"), (config.Client, config.MaxPlayers, config.Fps, config.IncludeBundledMaps, config.SiteUrl));
+        Assert.Empty(config.Places);
+        Assert.Null(config.BrowserPlay);
+        Assert.Equal(53640, DedicatedHost.Load(Path.Combine(folder, "none.json")).Port);
+    }
+
+    [Fact]
+    public async Task APublishedPlaceMissingFromOneSyncStaysAndFromTwoIsWithdrawn()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        int sitePort = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var data = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(data.FullName, "stubs", "site", "data"))) data = data.Parent;
+        StubSite.Site site = StubSite.Site.Start(sitePort, Path.Combine(data.FullName, "stubs", "site", "data"));
+        var settings = new LauncherSettings { RootFolder = folder };
+        int port = GameJoin.FreeUdpPort();
+        using var service = new GameService(new GameService.Options(ClientProfile.Find("2008"), settings, port, 4, new long[0]) { OnDemand = true });
+        using var http = new HttpClient();
+        StubSite.Game skyIslands = site.Games.Single(g => g.Id == 2);
+        async Task<IList<string>> SyncAsync()
+        {
+            await PublishedPlaces.Sync(http, "http://127.0.0.1:" + sitePort, "2008", settings, service);
+            return await PlaceQuery.ListAsync("127.0.0.1", port);
+        }
+        try
+        {
+            Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
+            string place = skyIslands.Place!;
+            skyIslands.Place = null;
+            Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
+            Assert.Equal(new[] { "Published - 1" }, await SyncAsync());
+            skyIslands.Place = place;
+            Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
+        }
+        finally { site.Stop(); }
+    }
+}
