@@ -6,7 +6,7 @@ using RevivalLauncher;
 public class MainFormTests : IClassFixture<TempSettings>
 {
     [Fact]
-    public void ShowPageShowsEachPageAloneAndAnUnknownOneAsPlay()
+    public void ShowPageShowsEachPageAloneAndAnUnknownOneAsPlay() => UiThread.Run(() =>
     {
         using var form = new MainForm { StartPosition = FormStartPosition.Manual, Location = new Point(-20000, -20000), ShowInTaskbar = false };
         form.Show();
@@ -16,10 +16,10 @@ public class MainFormTests : IClassFixture<TempSettings>
         Assert.Equal(shown.Count, shown.Values.Distinct().Count());
         form.ShowPage("NO SUCH PAGE");
         Assert.Same(shown["PLAY"], Shown());
-    }
+    });
 
     [Fact]
-    public void SwitchingToTheAppKeepsTheProgramRunning()
+    public void SwitchingToTheAppKeepsTheProgramRunning() => UiThread.Run(() =>
     {
         var windows = new LauncherWindows();
         bool ended = false;
@@ -30,17 +30,17 @@ public class MainFormTests : IClassFixture<TempSettings>
         Assert.False(ended);
         Application.OpenForms.OfType<AppForm>().Single().Close();
         Assert.True(ended);
-    }
+    });
 
     [Fact]
-    public void ASettingChangedOnAPageIsSaved()
+    public void ASettingChangedOnAPageIsSaved() => UiThread.Run(() =>
     {
         using var form = new MainForm();
         var smooth = All(form).OfType<CheckBox>().Single(c => c.Text == "Smooth motion");
         bool before = LauncherSettings.Load().SmoothMotion;
         smooth.Checked = !before;
         Assert.Equal(!before, LauncherSettings.Load().SmoothMotion);
-    }
+    });
 
     static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));

@@ -40,7 +40,7 @@ public class UriLaunchTests(OwnSite site)
     static string Open(string link)
     {
         var ran = new ManualResetEventSlim();
-        Links.Add(() => { try { UriLaunch.Run(link); } finally { ran.Set(); } });
+        UiThread.Post(() => { try { UriLaunch.Run(link); } finally { ran.Set(); } });
         for (int i = 0; i < 300; i++)
         {
             Thread.Sleep(100);
@@ -54,19 +54,6 @@ public class UriLaunchTests(OwnSite site)
             }
         }
         throw new TimeoutException(link);
-    }
-
-    // Every link runs on this one UI thread: under Mono a second UI thread's awaits resume on the
-    // first one's.
-    static readonly System.Collections.Concurrent.BlockingCollection<Action> Links = Start();
-
-    static System.Collections.Concurrent.BlockingCollection<Action> Start()
-    {
-        var links = new System.Collections.Concurrent.BlockingCollection<Action>();
-        var ui = new Thread(() => { foreach (Action run in links.GetConsumingEnumerable()) run(); }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        return links;
     }
 
     static Form[] Forms()
