@@ -1,5 +1,5 @@
 // Headless join check: registers a join with the given server (or through the
-// website), launches the first client hidden with a join script that reports
+// website), launches the 2008 client hidden with a join script that reports
 // its progress, waits up to 22 seconds, then prints the client's exit code.
 using System.Diagnostics;
 using RevivalLauncher.Hosting;
@@ -13,7 +13,7 @@ static class JoinDiagnostics
 		var settings = LauncherSettings.Load();
 		// Client folders resolve against the current working directory.
 		settings.RootFolder = Path.GetFullPath(".");
-		var client = ClientProfile.All[0];
+		var client = ClientProfile.All[1];
 
 		WebsiteConnection? relay = null;
 		if (website)

@@ -16,7 +16,7 @@ namespace RevivalLauncher {
             string tag = "RESPAWN_" + Guid.NewGuid().ToString("N") + "_";
             LauncherSettings launcherSettings = LauncherSettings.Load();
             launcherSettings.RootFolder = Path.GetFullPath(".");
-            ClientProfile profile = ClientProfile.All[0];
+            ClientProfile profile = ClientProfile.All[1];
             int port;
             // Binding UDP port 0 lets the OS pick a free port; the socket is closed straight away
             // so the server can bind it. Another process could take it in between.

@@ -146,7 +146,7 @@ namespace RevivalLauncher
             // Reported text has every character outside letters, digits and underscore turned into
             // an underscore, so it stays a single query value after the marker.
             string lua = "local function report(s) pcall(function() loadfile('http://localhost:53600/launcher/log?msg=" + id + "'..string.gsub(tostring(s),'[^a-zA-Z0-9_]','_'))() end) end local p=Instance.new('Part') p.Name='SharedProbe' p.Anchored=true p.Parent=game.Workspace local ok,err=pcall(function() game:Save('http://localhost:5131/save') end) report('SAVE_'..tostring(ok)..'_'..tostring(err)) delay(0,function() report('EDIT_SCHEDULER_BEGIN') wait(2) report('EDIT_SCHEDULER_RESUMED') p.Position=Vector3.new(1,2,3) end)";
-            using (var process = ClientProfile.All[0].Launch(settings, "http://localhost:53600", lua, null, ProcessWindowStyle.Hidden, new System.Collections.Generic.Dictionary<string, string> { { "WELMEVO_HIDDEN", "1" } }, false, true, true, null))
+            using (var process = ClientProfile.All[1].Launch(settings, "http://localhost:53600", lua, null, ProcessWindowStyle.Hidden, new System.Collections.Generic.Dictionary<string, string> { { "WELMEVO_HIDDEN", "1" } }, false, true, true, null))
             {
                 try
                 {
