@@ -62,5 +62,5 @@ internal sealed partial class PublishForm : Form
     private static bool IsPlace(string path) => Path.GetExtension(path).ToLowerInvariant() is ".rbxl" or ".rbxlx";
     private static bool IsSupported(string path) => Path.GetExtension(path).ToLowerInvariant() is ".rbxm" or ".rbxmx" or ".rbxl" or ".rbxlx";
 
-    private sealed record Published(long Id, string Url);
+    internal sealed record Published(long Id, string Url);
 }

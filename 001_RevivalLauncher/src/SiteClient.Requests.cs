@@ -3,4 +3,13 @@ namespace RevivalLauncher;
 public static partial class SiteClient {
     public static Task<Join> RedeemAsync(LauncherSettings settings, string ticket, Uri? site = null) =>
         throw new NotImplementedException("issue 9");
+
+    /// <summary>
+    /// Uploads a model or place file (id 0 makes a new creation, any other updates that one); the
+    /// website answers with the creation's id and page. The file travels as base64 in the JSON body.
+    /// </summary>
+    internal static Task<PublishForm.Published> PublishAsync(LauncherSettings settings, string fileName, byte[] data,
+                                                             string name, string client, long id) =>
+        SendAsync<PublishForm.Published>(settings, HttpMethod.Post, "api/launcher/publish",
+            new { name, client, id, fileName, data });
 }

@@ -16,6 +16,8 @@ public sealed class Game {
     public DateTime Created { get; set; }
     /// <summary>The place file under data/places, or null when the game has none.</summary>
     public string? Place { get; set; }
+    /// <summary>The file of a published game, kept in memory; Place then only gives its extension.</summary>
+    public byte[]? Upload { get; set; }
 }
 
 public sealed partial class Site {
@@ -24,7 +26,7 @@ public sealed partial class Site {
     public Game GameWith(long id) => Games.FirstOrDefault(g => g.Id == id) ?? throw new SiteError(404, "No such game.");
 
     public byte[]? PlaceBytes(Game game) =>
-        game.Place == null ? null : File.ReadAllBytes(Path.Combine(DataFolder, "places", game.Place));
+        game.Upload ?? (game.Place == null ? null : File.ReadAllBytes(Path.Combine(DataFolder, "places", game.Place)));
 
     /// <summary>32 hex digits of the file's hash plus its extension: a new file gives a new revision.</summary>
     public string? Revision(Game game) {
