@@ -39,7 +39,10 @@ public static partial class SiteClient {
                               string? Proof = null);
     sealed record Error(string error);
 
-    public sealed class SiteException(string message) : Exception(message);
+    /// <summary>Status is the website's answer when it gave one (401: the token is no longer taken).</summary>
+    public sealed class SiteException(string message, System.Net.HttpStatusCode? status = null) : Exception(message) {
+        public System.Net.HttpStatusCode? Status { get; } = status;
+    }
 
     public sealed record LinkStart(string Code, string Secret, string Url);
     public sealed record LinkPoll(string Status, string Token, long UserId, string Name);
@@ -310,7 +313,7 @@ public static partial class SiteClient {
                 // A failure body that isn't the expected JSON is ignored so the status-code
                 // message is used instead.
                 try { err = await response.Content.ReadFromJsonAsync<Error>().ConfigureAwait(false); } catch { }
-                throw new SiteException(err?.error ?? $"The website answered {(int)response.StatusCode}.");
+                throw new SiteException(err?.error ?? $"The website answered {(int)response.StatusCode}.", response.StatusCode);
             }
             // For SendAsync<object> callers the parsed body is discarded; only the success check
             // matters.
