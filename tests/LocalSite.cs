@@ -45,18 +45,21 @@ sealed class LocalSite : IDisposable
         listener.Close();
         Environment.SetEnvironmentVariable("WELMEVO_SITE", before);
     }
+}
 
-    /// <summary>A private field of a window, as the window's own code sees it.</summary>
+/// <summary>A window's private parts, as the window's own code reaches them.</summary>
+static class Inside
+{
     public static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 
     /// <summary>
-    /// Runs a private async method of a window to its end, pumping the window messages its awaits
+    /// Runs a private method of a window to its end, pumping the window messages its awaits
     /// come back through.
     /// </summary>
-    public static void Call(object owner, string name)
+    public static void Run(object owner, string name)
     {
-        Task task = (Task)owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(owner, null)!;
+        if (owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(owner, null) is not Task task) return;
         DateTime until = DateTime.UtcNow.AddSeconds(20);
         while (!task.IsCompleted && DateTime.UtcNow < until) System.Windows.Forms.Application.DoEvents();
         task.GetAwaiter().GetResult();

@@ -19,9 +19,9 @@ public class PublishFormTests
     {
         using LocalSite site = new(_ => (200, "{\"id\":1,\"url\":\"x\"}"));
         using PublishForm form = new(new LauncherSettings { SiteToken = token }, Draft(extension));
-        LocalSite.Field<System.Windows.Forms.TextBox>(form, "title").Text = name;
-        LocalSite.Call(form, "Publish");
-        Assert.StartsWith(message, LocalSite.Field<Label>(form, "status").Text);
+        Inside.Field<System.Windows.Forms.TextBox>(form, "title").Text = name;
+        Inside.Run(form, "Publish");
+        Assert.StartsWith(message, Inside.Field<Label>(form, "status").Text);
         Assert.Empty(site.Requests);
     }
 
@@ -32,9 +32,9 @@ public class PublishFormTests
         using LocalSite site = new(path => path == "/api/launcher/publish"
             ? (200, "{\"id\":42,\"url\":\"http://site/Place.aspx?id=42\"}") : (404, "{\"error\":\"no\"}"));
         using PublishForm form = new(new LauncherSettings { SiteToken = "token" }, draft);
-        LocalSite.Call(form, "Publish");
-        Assert.Equal("Published as ID 42.\nhttp://site/Place.aspx?id=42", LocalSite.Field<Label>(form, "status").Text);
-        Assert.Equal(42, LocalSite.Field<NumericUpDown>(form, "existingId").Value);
+        Inside.Run(form, "Publish");
+        Assert.Equal("Published as ID 42.\nhttp://site/Place.aspx?id=42", Inside.Field<Label>(form, "status").Text);
+        Assert.Equal(42, Inside.Field<NumericUpDown>(form, "existingId").Value);
         string request = Assert.Single(site.Requests);
         Assert.StartsWith("POST /api/launcher/publish {\"name\":\"My Place\",\"client\":\"2008\",\"id\":0,", request);
         Assert.Contains("\"data\":\"" + Convert.ToBase64String(File.ReadAllBytes(draft)) + "\"", request);
@@ -45,8 +45,8 @@ public class PublishFormTests
     {
         using LocalSite site = new(_ => (404, "{\"error\":\"You have no place with the id 7.\"}"));
         using PublishForm form = new(new LauncherSettings { SiteToken = "token" }, Draft(".rbxl"));
-        LocalSite.Field<NumericUpDown>(form, "existingId").Value = 7;
-        LocalSite.Call(form, "Publish");
-        Assert.Equal("You have no place with the id 7.", LocalSite.Field<Label>(form, "status").Text);
+        Inside.Field<NumericUpDown>(form, "existingId").Value = 7;
+        Inside.Run(form, "Publish");
+        Assert.Equal("You have no place with the id 7.", Inside.Field<Label>(form, "status").Text);
     }
 }
