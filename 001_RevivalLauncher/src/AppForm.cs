@@ -51,7 +51,13 @@ namespace RevivalLauncher
 
             playerName.Text = settings.SiteUserName;
             Controls.Add(Ui.At(playerName, 16, 12, 500, 32));
-            Controls.Add(Ui.At(Ui.Button("Advanced", delegate { OpenAdvanced?.Invoke(); }), 700, 14, 90, 28));
+            Controls.Add(Ui.At(Ui.Button("Advanced", delegate
+            {
+                OpenAdvanced?.Invoke();
+                // The classic window is where the synced settings change: they go to the site
+                // when it closes.
+                foreach (var owned in OwnedForms) { owned.FormClosed -= AdvancedClosed; owned.FormClosed += AdvancedClosed; }
+            }), 700, 14, 90, 28));
             Controls.Add(Ui.At(Ui.Button("Unlink", delegate { Unlink(); }), 796, 14, 90, 28));
             Controls.Add(Ui.At(status, 16, 574, 868, 20));
 
@@ -73,8 +79,6 @@ namespace RevivalLauncher
             ShowSection("GAMES");
 
             Shown += async delegate { await Open(); };
-            // Back from the classic window: the synced settings it saved go to the site.
-            Activated += async delegate { await PushSettings(); };
         }
 
         private void Say(string text) { status.Text = text; }
@@ -158,6 +162,8 @@ namespace RevivalLauncher
             settings.Save();
             synced = app;
         }
+
+        private async void AdvancedClosed(object sender, FormClosedEventArgs e) { await PushSettings(); }
 
         private async Task PushSettings()
         {
