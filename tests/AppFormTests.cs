@@ -13,7 +13,7 @@ public class AppFormTests : IClassFixture<TempSettings>
     }
 
     [Fact]
-    public void UnlinkClearsAndSavesTheToken()
+    public void UnlinkClearsAndSavesTheToken() => UiThread.Run(() =>
     {
         using AppForm form = Linked(out Func<bool> unlinked);
         Inside.Run(form, "Unlink");
@@ -21,10 +21,10 @@ public class AppFormTests : IClassFixture<TempSettings>
         LauncherSettings saved = LauncherSettings.Load();
         Assert.Equal("", saved.SiteToken);
         Assert.Equal("", saved.SiteUserName);
-    }
+    });
 
     [Fact]
-    public void ARejectedTokenUnlinks()
+    public void ARejectedTokenUnlinks() => UiThread.Run(() =>
     {
         using LocalSite site = new(_ => (401, "{\"error\":\"Your sign-in has expired.\"}"));
         using AppForm form = Linked(out Func<bool> unlinked);
@@ -32,5 +32,5 @@ public class AppFormTests : IClassFixture<TempSettings>
         Assert.True(unlinked());
         Assert.Equal("", LauncherSettings.Load().SiteToken);
         Assert.Contains(site.Requests, r => r.StartsWith("GET /api/launcher/me"));
-    }
+    });
 }

@@ -15,7 +15,7 @@ public class PublishFormTests
     [InlineData(".txt", "My Model", "token", "Choose a model or place file")]
     [InlineData(".rbxm", "  ", "token", "Give your creation a name.")]
     [InlineData(".rbxl", "My Place", "", "Link your website account first")]
-    public void RefusesBeforeSending(string extension, string name, string token, string message)
+    public void RefusesBeforeSending(string extension, string name, string token, string message) => UiThread.Run(() =>
     {
         using LocalSite site = new(_ => (200, "{\"id\":1,\"url\":\"x\"}"));
         using PublishForm form = new(new LauncherSettings { SiteToken = token }, Draft(extension));
@@ -23,10 +23,10 @@ public class PublishFormTests
         Inside.Run(form, "Publish");
         Assert.StartsWith(message, Inside.Field<Label>(form, "status").Text);
         Assert.Empty(site.Requests);
-    }
+    });
 
     [Fact]
-    public void UploadsTheFileAndKeepsTheNewId()
+    public void UploadsTheFileAndKeepsTheNewId() => UiThread.Run(() =>
     {
         string draft = Draft(".rbxl");
         using LocalSite site = new(path => path == "/api/launcher/publish"
@@ -38,15 +38,15 @@ public class PublishFormTests
         string request = Assert.Single(site.Requests);
         Assert.StartsWith("POST /api/launcher/publish {\"name\":\"My Place\",\"client\":\"2008\",\"id\":0,", request);
         Assert.Contains("\"data\":\"" + Convert.ToBase64String(File.ReadAllBytes(draft)) + "\"", request);
-    }
+    });
 
     [Fact]
-    public void ShowsTheSiteError()
+    public void ShowsTheSiteError() => UiThread.Run(() =>
     {
         using LocalSite site = new(_ => (404, "{\"error\":\"You have no place with the id 7.\"}"));
         using PublishForm form = new(new LauncherSettings { SiteToken = "token" }, Draft(".rbxl"));
         Inside.Field<NumericUpDown>(form, "existingId").Value = 7;
         Inside.Run(form, "Publish");
         Assert.Equal("You have no place with the id 7.", Inside.Field<Label>(form, "status").Text);
-    }
+    });
 }
