@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using RevivalLauncher;
 
@@ -10,29 +8,19 @@ using RevivalLauncher;
 public sealed class ClientInstallerTests : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "talrivia-install-" + Guid.NewGuid().ToString("N"));
-    readonly StubSite.Site site;
+    readonly OwnSite site = new OwnSite();
     readonly LauncherSettings settings;
     readonly ClientProfile client = ClientProfile.Find("2008");
-    readonly string? siteBefore = Environment.GetEnvironmentVariable("WELMEVO_SITE");
 
     public ClientInstallerTests()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        var data = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(data.FullName, "stubs", "site", "data"))) data = data.Parent;
-        site = StubSite.Site.Start(port, Path.Combine(data.FullName, "stubs", "site", "data"));
-        Environment.SetEnvironmentVariable("WELMEVO_SITE", "http://127.0.0.1:" + port + "/");
         Environment.SetEnvironmentVariable("WELMEVO_CLIENT_CACHE", Path.Combine(folder, "cache"));
         settings = new LauncherSettings { RootFolder = folder };
     }
 
     public void Dispose()
     {
-        site.Stop();
-        Environment.SetEnvironmentVariable("WELMEVO_SITE", siteBefore);
+        site.Dispose();
         Environment.SetEnvironmentVariable("WELMEVO_CLIENT_CACHE", null);
         Directory.Delete(folder, true);
     }
@@ -51,7 +39,7 @@ public sealed class ClientInstallerTests : IDisposable
     [Fact]
     public async Task APackNotMatchingItsHashIsRefusedAndNothingIsLeftHalfBuilt()
     {
-        site.Downloads[site.Downloads.Keys.Single(k => k.StartsWith("packs/"))] = new byte[] { 1, 2, 3 };
+        site.Site.Downloads[site.Site.Downloads.Keys.Single(k => k.StartsWith("packs/"))] = new byte[] { 1, 2, 3 };
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => ClientInstaller.EnsureAsync(settings, client, _ => { }));
         Assert.Contains("arrived damaged", refused.Message);
         Assert.False(Directory.Exists(settings.ClientFolder(client)));

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using RevivalLauncher;
 using RevivalLauncher.Hosting;
@@ -36,33 +34,23 @@ public sealed class DedicatedHostTests : IDisposable
     [Fact]
     public async Task APublishedPlaceMissingFromOneSyncStaysAndFromTwoIsWithdrawn()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int sitePort = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        var data = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(data.FullName, "stubs", "site", "data"))) data = data.Parent;
-        StubSite.Site site = StubSite.Site.Start(sitePort, Path.Combine(data.FullName, "stubs", "site", "data"));
+        using var site = new OwnSite();
         var settings = new LauncherSettings { RootFolder = folder };
         int port = GameJoin.FreeUdpPort();
         using var service = new GameService(new GameService.Options(ClientProfile.Find("2008"), settings, port, 4, new long[0]) { OnDemand = true });
         using var http = new HttpClient();
-        StubSite.Game skyIslands = site.Games.Single(g => g.Id == 2);
+        StubSite.Game skyIslands = site.Site.Games.Single(g => g.Id == 2);
         async Task<IList<string>> SyncAsync()
         {
-            await PublishedPlaces.Sync(http, "http://127.0.0.1:" + sitePort, "2008", settings, service);
+            await PublishedPlaces.Sync(http, site.Address.ToString().TrimEnd('/'), "2008", settings, service);
             return await PlaceQuery.ListAsync("127.0.0.1", port);
         }
-        try
-        {
-            Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
-            string place = skyIslands.Place!;
-            skyIslands.Place = null;
-            Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
-            Assert.Equal(new[] { "Published - 1" }, await SyncAsync());
-            skyIslands.Place = place;
-            Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
-        }
-        finally { site.Stop(); }
+        Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
+        string place = skyIslands.Place!;
+        skyIslands.Place = null;
+        Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
+        Assert.Equal(new[] { "Published - 1" }, await SyncAsync());
+        skyIslands.Place = place;
+        Assert.Equal(new[] { "Published - 1", "Published - 2" }, await SyncAsync());
     }
 }

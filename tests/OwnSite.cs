@@ -6,6 +6,9 @@ using System.Threading.Tasks;
 using RevivalLauncher;
 using StubSite;
 
+// Several tests point process-wide settings (WELMEVO_SITE, the settings folders) somewhere of their own.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // The stand-in website on a free port of its own, which the launcher code reaches through
 // WELMEVO_SITE as the start script points it there. The tests that use it run alone, since that
 // variable is the whole process's.
