@@ -52,7 +52,7 @@ public sealed partial class Site {
 
     /// <summary>
     /// Zips the build under one top folder, and a patch from <see cref="Updates.From"/> holding the
-    /// build's launcher (the one .exe in it), which every patch must carry. The files are kept in a
+    /// build's launcher (TalriVia.exe; the updater sits beside it), which every patch must carry. The files are kept in a
     /// temp folder, served as they are and hashed once here, as a published release is.
     /// </summary>
     object Publish(string prefix, Updates updates) {
@@ -66,7 +66,7 @@ public sealed partial class Site {
         Log?.Invoke($"  published {updates.Version} at {zip}");
         List<object> patches = [];
         if (updates.From.Length > 0) {
-            string exe = Directory.GetFiles(build, "*.exe").Single();
+            string exe = Path.Combine(build, "TalriVia.exe");
             string name = $"WelmeVo-{updates.From}-to-{updates.Version}.patch.zip";
             string patch = Path.Combine(folder, name);
             using (ZipArchive archive = ZipFile.Open(patch, ZipArchiveMode.Create))
