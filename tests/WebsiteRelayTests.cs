@@ -36,6 +36,17 @@ public class WebsiteRelayTests(OwnSite site)
         Assert.Equal(down, (await Within(game.ReceiveAsync())).Buffer);
     }
 
+    [Fact]
+    public async Task ARelayTheSiteRefusesFailsTheJoinWithTheSitesMessage()
+    {
+        // The server's heartbeat names a relay port nothing answers on, so the site can't register the player.
+        int relayPort = OwnSite.FreeUdpPort();
+        await site.Heartbeat("2008", relayPort, "Crossroads");
+        SiteClient.Join join = await SiteClient.RequestJoinAsync(await site.SignedIn("Bram"), "127.0.0.1", relayPort, 0);
+        var refused = await Assert.ThrowsAsync<SiteClient.SiteException>(() => WebsiteConnection.OpenAsync(site.Address, join.RelayToken!));
+        Assert.Equal("The game server didn't take the player.", refused.Message);
+    }
+
     static async Task<T> Within<T>(Task<T> task)
     {
         Assert.Same(task, await Task.WhenAny(task, Task.Delay(10000)));

@@ -4,6 +4,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -57,7 +58,15 @@ namespace RevivalLauncher.Hosting
                     accept = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key + AcceptSuffix)));
                 // Only a 101 carrying the hash of our key is the site's relay taking us.
                 if (!head.StartsWith("HTTP/1.1 101 ") || head.IndexOf("\r\nSec-WebSocket-Accept: " + accept + "\r\n", StringComparison.OrdinalIgnoreCase) < 0)
+                {
+                    // A refusal's body carries the site's JSON "error" text, as its other answers do.
+                    Match length = Regex.Match(head, @"\r\nContent-Length: *(\d{1,4})\r\n", RegexOptions.IgnoreCase);
+                    byte[] body = new byte[length.Success ? int.Parse(length.Groups[1].Value) : 0];
+                    for (int at = 0, read = 1; at < body.Length && read > 0; at += read) read = await stream.ReadAsync(body, at, body.Length - at);
+                    string error = Regex.Match(Encoding.UTF8.GetString(body), "\"error\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\")").Groups[1].Value;
+                    if (error.Length > 0) throw new SiteClient.SiteException(System.Text.Json.JsonSerializer.Deserialize<string>(error));
                     throw new IOException("The website relay answered: " + head.Split('\r')[0]);
+                }
                 opened.TrySetResult(stream);
                 if (KeepAlive > TimeSpan.Zero)
                     pinger = new System.Threading.Timer(delegate

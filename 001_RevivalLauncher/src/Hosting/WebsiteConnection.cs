@@ -40,8 +40,10 @@ internal sealed class WebsiteConnection : IAsyncDisposable
         {
             connection.Completion = connection.Pump();
             Task open = connection.web.Open(site, token);
-            // If the pump ends first, awaiting the open reports its outcome.
-            if (await TaskEx.WhenAny(connection.Completion, open) != open) await open;
+            // Whichever ends first, awaiting the open reports its outcome: a failed open throws
+            // into the catch below.
+            await TaskEx.WhenAny(connection.Completion, open);
+            await open;
             return connection;
         }
         catch (Exception failure)
