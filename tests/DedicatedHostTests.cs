@@ -39,6 +39,8 @@ public sealed class DedicatedHostTests : IDisposable
         int port = GameJoin.FreeUdpPort();
         using var service = new GameService(new GameService.Options(ClientProfile.Find("2008"), settings, port, 4, new long[0]) { OnDemand = true });
         using var http = new HttpClient();
+        // As DedicatedHost sends it: the host key.
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "ada-host-key-0123456789");
         StubSite.Game skyIslands = site.Site.Games.Single(g => g.Id == 2);
         async Task<IList<string>> SyncAsync()
         {

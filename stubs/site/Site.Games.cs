@@ -93,12 +93,15 @@ public sealed partial class Site {
 
     /// <summary>The games of a client that have a place file, for hosts to offer.</summary>
     [Route("GET", "api/host/places")]
-    static object HostPlaces(Call c) =>
-        c.Site.Games.Where(g => g.Client == c.Query("client") && g.Place != null)
+    static object HostPlaces(Call c) {
+        _ = c.Account;
+        return c.Site.Games.Where(g => g.Client == c.Query("client") && g.Place != null)
             .Select(g => new { id = g.Id, revision = c.Site.Revision(g), name = g.Name }).ToList();
+    }
 
     [Route("GET", "api/host/place/{id}")]
     static object HostPlace(Call c) {
+        _ = c.Account;
         Game game = c.Site.GameWith(c.Number("id"));
         if (c.Site.Revision(game) is not { } revision || revision != c.Query("revision"))
             throw new SiteError(404, "That revision isn't this place's.");
