@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using RevivalLauncher;
 using RevivalLauncher.Hosting;
@@ -38,9 +40,10 @@ public sealed class GameServiceTests : IDisposable
 
     // Registers as the launcher does, then sends a game datagram from the registered port; the
     // stand-in job sends it back through the relay.
-    async Task<string> PlayAsync(long userId)
+    async Task<string> PlayAsync(long userId) => Play(await PlaceQuery.RegisterAsync("127.0.0.1", port, 0, userId), userId);
+
+    string Play(int from, long userId)
     {
-        int from = await PlaceQuery.RegisterAsync("127.0.0.1", port, 0, userId);
         Assert.NotEqual(0, from);
         using var game = new UdpClient(new IPEndPoint(IPAddress.Loopback, from));
         game.Client.ReceiveTimeout = 5000;
@@ -67,5 +70,51 @@ public sealed class GameServiceTests : IDisposable
         GameService.Job job = Assert.Single(service.GetAllJobs());
         Assert.True(job.IsBanJob);
         Assert.True(job.Running);
+    }
+
+    // The job-side ports the job's datagrams came from, in order, as the stand-in job prints them,
+    // once there are at least the given number (or after five seconds).
+    static async Task<List<int>> SendersAsync(GameService.Job job, int count)
+    {
+        string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "RobloxRevival", "logs", $"client-{job.Process!.Id}.log");
+        List<int> ports = new List<int>();
+        for (int i = 0; i < 50 && ports.Count < count; i++, await Task.Delay(100))
+            if (File.Exists(log)) ports = Regex.Matches(File.ReadAllText(log), @"answered \d+ bytes from 127\.0\.0\.1:(\d+)")
+                .Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToList();
+        return ports;
+    }
+
+    // A player's ":ban Victim" as the host script asks the job service for it: only a speaker on
+    // this machine gets the victim sent to the ban job.
+    [Fact]
+    public async Task BanFromThisMachineSendsThePlayerToTheBanJob()
+    {
+        int host = await PlaceQuery.RegisterAsync("127.0.0.1", port, 0, 21), victim = await PlaceQuery.RegisterAsync("127.0.0.1", port, 0, 22), remote;
+        using (UdpClient web = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            byte[] join = Encoding.ASCII.GetBytes("LBX1 WEBJOIN 0 23 2008");
+            web.Send(join, join.Length, "127.0.0.1", port);
+            web.Client.ReceiveTimeout = 5000;
+            IPEndPoint? sender = null;
+            Assert.Equal("LBX1 WEBOK 0", Encoding.ASCII.GetString(web.Receive(ref sender)));
+            remote = ((IPEndPoint)web.Client.LocalEndPoint).Port;
+        }
+        GameService.Job job = Assert.Single(service.GetAllJobs()), ban = service.OpenJob(null, true);
+        Assert.True(await ban.Ready);
+        Assert.Equal("hello 21", Play(host, 21));
+        Assert.Equal("hello 22", Play(victim, 22));
+        Assert.Equal("hello 23", Play(remote, 23));
+        List<int> seen = await SendersAsync(job, 3);
+        string url = $"{Regex.Match(job.Process!.StartInfo.Arguments, @"http://127\.0\.0\.1:\d+/").Value}?job={job.Id}&by=";
+        using HttpClient http = new HttpClient();
+
+        Assert.Equal("return nil", await http.GetStringAsync(url + seen[2] + "&ban=" + seen[1]));
+        Assert.Equal("hello 22", Play(victim, 22));
+        Assert.Equal(seen.Append(seen[1]), await SendersAsync(job, 4));
+
+        await http.GetStringAsync(url + seen[0] + "&ban=" + seen[1]);
+        Assert.Equal("hello 22", Play(victim, 22));
+        Assert.Single(await SendersAsync(ban, 1));
     }
 }

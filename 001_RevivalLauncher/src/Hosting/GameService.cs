@@ -252,13 +252,17 @@ namespace RevivalLauncher.Hosting
 
         /// <summary>
         /// The host script loads SERVICEURL?job=JOBID now and then and runs the Lua chunk it gets:
-        /// the next script Execute queued for that job.
+        /// the next script Execute queued for that job. A player's ":ban" chat adds by= and ban= with the
+        /// job-side ports of the speaker and of the named player, who goes to the ban job if the speaker
+        /// plays on this machine.
         /// </summary>
         string Serve(string path)
         {
-            int at = path.IndexOf("job=", StringComparison.Ordinal);
-            string id = at < 0 ? "" : path.Substring(at + 4);
-            Job? job = GetAllJobs().FirstOrDefault(j => j.Id == id);
+            string[] query = path.Split(new[] { "job=", "&by=", "&ban=" }, StringSplitOptions.None);
+            Job? job = GetAllJobs().FirstOrDefault(j => j.Id == (query.Length > 1 ? query[1] : ""));
+            if (query.Length == 4 && int.TryParse(query[2], out int by) && int.TryParse(query[3], out int named)
+                && relay.IsLocal(by) && relay.RouteToBan(named))
+                Log?.Invoke($"A player on this machine sent the player on job-side port {named} to the ban job");
             return job != null && job.Scripts.TryDequeue(out string? lua) ? lua : "return nil";
         }
 

@@ -21,17 +21,30 @@ if BANJOB then
 	notice.Parent = game.Workspace
 end
 
+-- The job-side port of each player's connection: the end of the peer address it came from.
+local server = game:GetService("NetworkServer")
+local peers = {}
+server.IncommingConnection:connect(function(peer, replicator) peers[replicator] = string.match(peer, "%d+$") end)
+local function port(player)
+	for _, replicator in pairs(server:GetChildren()) do if replicator:GetPlayer() == player then return peers[replicator] end end
+end
+
 local function respawn(player)
 	player:LoadCharacter()
 	player.Character.Humanoid.Died:connect(function() wait(5) if player.Parent ~= nil then respawn(player) end end)
 end
 players.PlayerAdded:connect(function(player)
 	if banned[player.userId] then wait(1) player:Remove() return end
-	player.Chatted:connect(function(text) if text == "!reset" then respawn(player) end end)
+	player.Chatted:connect(function(text)
+		if text == "!reset" then respawn(player) end
+		-- ":ban <name>": the service sends that player to the ban job if the speaker plays on this machine.
+		local name = string.match(text, "^:ban (.+)$")
+		if name then pcall(function() loadfile(SERVICEURL .. "?job=" .. JOBID .. "&by=" .. port(player) .. "&ban=" .. port(players[name]))() end) end
+	end)
 	if not BANJOB then respawn(player) end
 end)
 
-game:GetService("NetworkServer"):Start(PORT)
+server:Start(PORT)
 game:GetService("RunService"):Run()
 
 -- The hosting service hands this job its scripts as Lua chunks at SERVICEURL.
