@@ -72,16 +72,16 @@ public sealed class GameServiceTests : IDisposable
         Assert.True(job.Running);
     }
 
-    // The job-side ports the job's datagrams came from, in order, as the stand-in job prints them,
-    // once there are at least the given number (or after five seconds).
+    // The job-side ports the job's datagrams came from, in order, as the stand-in job prints them to
+    // the launcher's client log, once there are at least the given number (or after five seconds).
     static async Task<List<int>> SendersAsync(GameService.Job job, int count)
     {
-        string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "RobloxRevival", "logs", $"client-{job.Process!.Id}.log");
         List<int> ports = new List<int>();
         for (int i = 0; i < 50 && ports.Count < count; i++, await Task.Delay(100))
-            if (File.Exists(log)) ports = Regex.Matches(File.ReadAllText(log), @"answered \d+ bytes from 127\.0\.0\.1:(\d+)")
-                .Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToList();
+            foreach (string log in Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                $"client-{job.Process!.Id}.log", SearchOption.AllDirectories))
+                ports = Regex.Matches(File.ReadAllText(log), @"answered \d+ bytes from 127\.0\.0\.1:(\d+)")
+                    .Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToList();
         return ports;
     }
 
