@@ -37,7 +37,7 @@ public static partial class SiteClient {
                               long UserId, string UserName, Outfit? Outfit,
                               string? RelayToken = null, string? PresenceToken = null,
                               string? Proof = null);
-    sealed record Error(string error);
+    internal sealed record Error(string error);
 
     /// <summary>Status is the website's answer when it gave one (401: the token is no longer taken).</summary>
     public sealed class SiteException(string message, System.Net.HttpStatusCode? status = null) : Exception(message) {

@@ -63,8 +63,9 @@ namespace RevivalLauncher.Hosting
                     Match length = Regex.Match(head, @"\r\nContent-Length: *(\d{1,4})\r\n", RegexOptions.IgnoreCase);
                     byte[] body = new byte[length.Success ? int.Parse(length.Groups[1].Value) : 0];
                     for (int at = 0, read = 1; at < body.Length && read > 0; at += read) read = await stream.ReadAsync(body, at, body.Length - at);
-                    string error = Regex.Match(Encoding.UTF8.GetString(body), "\"error\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\")").Groups[1].Value;
-                    if (error.Length > 0) throw new SiteClient.SiteException(System.Text.Json.JsonSerializer.Deserialize<string>(error));
+                    SiteClient.Error refusal = null;
+                    try { refusal = System.Text.Json.JsonSerializer.Deserialize<SiteClient.Error>(body); } catch { }
+                    if (refusal?.error != null) throw new SiteClient.SiteException(refusal.error);
                     throw new IOException("The website relay answered: " + head.Split('\r')[0]);
                 }
                 opened.TrySetResult(stream);
