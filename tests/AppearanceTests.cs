@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Reflection;
 using System.Text.Json;
 using RevivalLauncher;
 
@@ -70,5 +73,23 @@ public class AppearanceTests
     public void IsItemNameAllowsOnlyPlainNames(string? name, bool valid)
     {
         Assert.Equal(valid, Appearance.IsItemName(name));
+    }
+
+    // The customize preview's orbit: a drag of one pixel at a time turns and tilts the camera as
+    // one long move does, and the release writes it to the camera file the client reads.
+    [Fact]
+    public void ASlowDragTurnsThePreviewCamera()
+    {
+        using var temp = new TempSettings();
+        UiThread.Run(() =>
+        {
+            using var preview = new AvatarPreview();
+            void Mouse(string handler, int at) => typeof(AvatarPreview).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(preview, new object[] { new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, at, at, 0) });
+            Mouse("OnMouseDown", 0);
+            for (int at = 1; at <= 40; at++) Mouse("OnMouseMove", at);
+            Mouse("OnMouseUp", 40);
+        });
+        Assert.Equal("20 23 9", File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RobloxRevival", "preview-camera.txt")));
     }
 }

@@ -431,7 +431,9 @@ namespace RevivalLauncher
             yaw = ((yaw + (e.X - lastMouse.X) / 2) % 360 + 360) % 360;
             // A third of the vertical movement tilts the camera, kept within -60..80 degrees.
             pitch = MathEx.Clamp(pitch + (e.Y - lastMouse.Y) / 3, -60, 80);
-            lastMouse = e.Location;
+            // Only the pixels used above are taken off, so the rest of a slow drag's one-pixel
+            // moves adds up to a turn.
+            lastMouse.Offset((e.X - lastMouse.X) / 2 * 2, (e.Y - lastMouse.Y) / 3 * 3);
             WriteCamera();
         }
 
