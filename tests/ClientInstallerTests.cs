@@ -37,6 +37,16 @@ public sealed class ClientInstallerTests : IDisposable
     }
 
     [Fact]
+    public async Task ARecipeWithANewIdReplacesAPatchedInstall()
+    {
+        Assert.True(await ClientInstaller.EnsureAsync(settings, client, _ => { }));
+        var recipe = System.Text.Encoding.UTF8.GetString(site.Site.Downloads["2008.json"]);
+        site.Site.Downloads["2008.json"] = System.Text.Encoding.UTF8.GetBytes(recipe.Replace("\"id\":\"2008-", "\"id\":\"2008-new"));
+        Assert.True(await ClientInstaller.EnsureAsync(settings, client, _ => { }));
+        Assert.Contains("2008-new", File.ReadAllText(Path.Combine(settings.ClientFolder(client), "revival-install.json")));
+    }
+
+    [Fact]
     public async Task APackNotMatchingItsHashIsRefusedAndNothingIsLeftHalfBuilt()
     {
         site.Site.Downloads[site.Site.Downloads.Keys.Single(k => k.StartsWith("packs/"))] = new byte[] { 1, 2, 3 };

@@ -57,10 +57,10 @@ namespace RevivalLauncher
                 recipe = null;
             }
             var folder = settings.ClientFolder(client);
-            // The already-patched client is accepted before the recipe is looked at, so a newer
-            // recipe id doesn't replace a working install on this path. A missing recipe returns
-            // false only when nothing usable is installed.
-            if (client.IsPatched(settings)) return true;   // Already set up.
+            // An already-patched client is kept when the recipe couldn't be fetched or has the
+            // installed id; a newer recipe id is installed below. A missing recipe returns false
+            // only when nothing usable is installed.
+            if (client.IsPatched(settings) && (recipe == null || InstalledId(folder) == recipe.Id)) return true;   // Already set up.
             if (recipe == null) return false;
 
             // One install per year at a time.
