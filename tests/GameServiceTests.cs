@@ -117,4 +117,32 @@ public sealed class GameServiceTests : IDisposable
         Assert.Equal("hello 22", Play(victim, 22));
         Assert.Single(await SendersAsync(ban, 1));
     }
+
+    // A banned player's game speaking while the ban server still starts (its port 0) is dropped,
+    // and once the ban server is up the game's next datagram reaches it.
+    [Fact]
+    public void TrafficBeforeTheBanServerIsUpWaitsForIt()
+    {
+        using var banJob = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        int banPort = 0, relayPort = GameJoin.FreeUdpPort();
+        var started = new TaskCompletionSource<bool>();
+        using var relay = new Relay(relayPort, () => new List<(string Name, int Port)> { ("Baseplate", 1) }, () => banPort, _ => true, _ => { },
+            prepare: _ => started.Task, loopbackOnly: true);
+        using var game = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        game.Client.ReceiveTimeout = banJob.Client.ReceiveTimeout = 5000;
+        IPEndPoint? sender = null;
+        void Send(string text) => game.Send(Encoding.ASCII.GetBytes(text), text.Length, "127.0.0.1", relayPort);
+
+        Send("LBX1 JOIN 0 12 2008");
+        Assert.Equal("LBX1 WAIT", Encoding.ASCII.GetString(game.Receive(ref sender)));
+        Send("early");
+        // The relay takes datagrams in order, so the answer to a LIST means "early" was handled.
+        Send("LBX1 LIST".PadRight(40));
+        Assert.Equal("LBX1 PLACES Baseplate", Encoding.ASCII.GetString(game.Receive(ref sender)));
+        banPort = ((IPEndPoint)banJob.Client.LocalEndPoint).Port;
+        started.SetResult(true);
+        Assert.Equal("LBX1 OK 0 BAN", Encoding.ASCII.GetString(game.Receive(ref sender)));
+        Send("hello 12");
+        Assert.Equal("hello 12", Encoding.ASCII.GetString(banJob.Receive(ref sender)));
+    }
 }

@@ -230,6 +230,10 @@ namespace RevivalLauncher.Hosting
                         chosen.TryRemove(packet.RemoteEndPoint, out Target stale);
                         continue;
                     }
+                    // A ban server still starting has no port yet (0 or less). The game's datagrams
+                    // are dropped until it is up, so the session opens to the ban server's port.
+                    if(!sessions.ContainsKey(packet.RemoteEndPoint) && PortOf(destination) <= 0)
+                        continue;
                     sessions.GetOrAdd(packet.RemoteEndPoint, client =>
                     {
                         log($"{client.Address} joined {NameOf(destination)}");
@@ -424,6 +428,7 @@ namespace RevivalLauncher.Hosting
             readonly UdpClient pub;
             UdpClient up;
             int jobPort;
+            bool disposed;
             readonly object gate = new object();
 
             public IPEndPoint Client { get; }
@@ -471,7 +476,8 @@ namespace RevivalLauncher.Hosting
                 {
                     // After Retarget, the next datagram from the player opens a new socket to the
                     // new job port. UpstreamPort then changes, and lookups by the old job-side
-                    // port no longer find this session.
+                    // port no longer find this session. A disposed session opens nothing.
+                    if(disposed) return;
                     if(up == null) Open();
                     try { up.Send(data, data.Length); }
                     catch(SocketException) { }
@@ -530,6 +536,7 @@ namespace RevivalLauncher.Hosting
             {
                 lock(gate)
                 {
+                    disposed = true;
                     up?.Close();
                     up = null;
                 }
