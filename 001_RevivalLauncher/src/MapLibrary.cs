@@ -68,8 +68,9 @@ public static class MapLibrary {
             File.GetLastWriteTimeUtc(extracted) < File.GetLastWriteTimeUtc(path)) {
             using FileStream input = File.OpenRead(path), output = File.Create(extracted);
             // isStreamOwner false leaves both streams to the using declaration, which closes them
-            // once the copy is written.
-            BZip2.Decompress(input, output, isStreamOwner: false);
+            // once the copy is written. A failed copy is deleted, so the next call extracts again.
+            try { BZip2.Decompress(input, output, isStreamOwner: false); }
+            catch { output.Dispose(); File.Delete(extracted); throw; }
         }
         return extracted;
     }
