@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using SelbeTo;
 
 public class UpdaterTests
@@ -43,4 +44,15 @@ public class UpdaterTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void ClosingTheWindowWhileFilesAreReplacedIsRefused() => UiThread.Run(() =>
+    {
+        using var form = new UpdateForm(Path.GetRandomFileName(), "0.3.144", 0, new List<string>());
+        _ = form.Handle;
+        // Run turns Cancel off while it installs; the title-bar close must not end the updater then.
+        form.Controls.OfType<Button>().Single(b => b.Text == "Cancel").Enabled = false;
+        form.Close();
+        Assert.False(form.IsDisposed);
+    });
 }

@@ -153,11 +153,13 @@ namespace SelbeTo
 
             retry.Click += async (_, __) => await Run();
             cancel.Click += (_, __) => Close();
-            // Closing always cancels work still running. Unless Finish already restarted the
-            // launcher, it restarts it here with the update skipped, so the user isn't left with
-            // nothing open.
-            FormClosing += (_, __) =>
+            // While files are being replaced (Cancel is off and Finish hasn't run) closing is
+            // refused, so the install is never cut short. Otherwise closing cancels work still
+            // running. Unless Finish already restarted the launcher, it restarts it here with the
+            // update skipped, so the user isn't left with nothing open.
+            FormClosing += (_, e) =>
             {
+                if (!cancel.Enabled && !done) { e.Cancel = true; return; }
                 stop.Cancel();
                 if (!done) Program.StartWelmeVo(target, args, skipUpdate: true);
             };
