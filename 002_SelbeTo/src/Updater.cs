@@ -432,14 +432,14 @@ internal static class Updater
                 File.Copy(files[i], temporary, true);
                 try
                 {
+                    // A file is recorded before the old one is deleted, so rollback puts the old
+                    // one back even when the move below fails.
+                    replaced.Add((destination, saved));
                     if (File.Exists(destination))
                     {
                         File.Delete(destination);
                     }
                     File.Move(temporary, destination);
-                    // A file is recorded only after it is in place, so rollback touches only files
-                    // this run replaced.
-                    replaced.Add((destination, saved));
                 }
                 finally
                 {
