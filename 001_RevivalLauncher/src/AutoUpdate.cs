@@ -344,9 +344,9 @@ static class AutoUpdate
         // The new file is written fully beside the old one first, so the old file is only ever
         // replaced by a complete copy.
         File.Copy(file, paste, true);
-        // An entry is recorded only after its move succeeds, so rollback never restores a file
-        // that was never replaced.
-        try { FileEx.Move(paste, old, true); done.Add((old, set)); }
+        // An entry is recorded before the move deletes the old file, so rollback restores it
+        // even when the move fails.
+        try { done.Add((old, set)); FileEx.Move(paste, old, true); }
         finally { if (File.Exists(paste)) File.Delete(paste); }
       }
     }
@@ -355,11 +355,11 @@ static class AutoUpdate
       // Something has the old file open. Put back what got changed, so the old version still starts.
       Log("Install failed, restoring the old version: " + e.Message);
       // Changes are undone newest first. A file with no backup did not exist before, so it is
-      // deleted instead of restored.
+      // deleted instead of restored, when its move put it in place.
       foreach ((string path, string? set) in done.AsEnumerable().Reverse())
       {
         if (set is not null) File.Copy(set, path, true);
-        else File.Delete(path);
+        else if (File.Exists(path)) File.Delete(path);
       }
       // ReSharper disable once LocalizableElement
       MessageBox.Show("The update couldn't be installed. Close your game windows and try again. Your previous version was restored.", "TalriVia");
