@@ -133,7 +133,10 @@ namespace SelbeTo
             {
                 if (s != null)
                 {
-                    var img = Image.FromStream(s);
+                    // GDI+ may read the stream for as long as an image loaded from it lives, so the
+                    // logo is copied into a bitmap of its own before the stream is closed.
+                    using var logo = Image.FromStream(s);
+                    var img = new Bitmap(logo);
                     // Scales the logo to 34 pixels high and keeps its aspect ratio: a 200x50 image
                     // becomes 136x34 and is centred in the 420-pixel width.
                     int h = 34, w = img.Width * h / img.Height;
