@@ -24,7 +24,7 @@ public class LuaScriptTests
         yield return new object[] { "host", new[] { "PORT", "50321", "MAXPLAYERS", "4", "BASEPLATE", "true" }, "local SERVICEURL = \"\"" };
         yield return new object[] { "place_render", new[] { "CAPTUREPORT", "50000", "FOCUSX", "-12.5", "FOCUSY", "3", "FOCUSZ", "1E+20", "DISTANCE", "80" }, "local FOCUSZ = 1E+20" };
         yield return new object[] { "preview", new[] { "AVATARURL", "http://localhost:53600/launcher/avatar.ashx", "CAMERAURL", "http://localhost:53600/launcher/camera.ashx", "USERNAME", "Player" }, "local CAMERAURL = \"http://localhost:53600/launcher/camera.ashx\"" };
-        yield return new object[] { "warm_render", new[] { "WARMPORT", "50001" }, "local WARMPORT = 50001" };
+        yield return new object[] { "warm_render", new[] { "WARMPORT", "50001", "YEAR", "2008" }, "local YEAR = \"2008\"" };
     }
 
     [Theory]

@@ -58,10 +58,11 @@ namespace RevivalLauncher {
         }
         private static string HandleRequest(string path) {
             if (path.StartsWith("/warm/job")) {
+                // The client polls this path with its year and receives a Lua chunk: only that
+                // year's worker answers, so a client never gets another version's job.
+                var at=path.IndexOf("year=",StringComparison.Ordinal); var year=at>=0 ? path.Substring(at+5) : "";
                 lock (GlobalLock) {
-                    // The client polls this path and receives a Lua chunk. The first worker
-                    // holding a job answers, so it is not matched to the client that asked.
-                    foreach (var w in Workers.Values) { if (w.CurrentJob!=null) { var j=w.CurrentJob; return "return { id = '"+j.Id+"', look = "+j.LookLua+" }"; } }
+                    if (Workers.TryGetValue(year,out var w) && w.CurrentJob!=null) { var j=w.CurrentJob; return "return { id = '"+j.Id+"', look = "+j.LookLua+" }"; }
                 }
                 return "return nil";
             }
@@ -104,7 +105,7 @@ namespace RevivalLauncher {
             if (session.ClientProcess!=null && !session.ClientProcess.HasExited && session.FrameView!=null) return true;
             session.Dispose();
             WarmAvatarRenderer.EnsureServer();
-            string initScript = Revival.Content.LuaScript.Render(session.Profile.Year,"warm_render",new Dictionary<string,string>{{"WARMPORT",Server.Port.ToString()}});
+            string initScript = Revival.Content.LuaScript.Render(session.Profile.Year,"warm_render",new Dictionary<string,string>{{"WARMPORT",Server.Port.ToString()},{"YEAR",session.Profile.Year}});
             try {
                 session.ClientProcess = session.Profile.Launch(settings,"http://localhost:53600",initScript,null,ProcessWindowStyle.Hidden,new Dictionary<string,string>{{"WELMEVO_PREVIEW","1"}},false,true,true,null);
                 session.StartedAt=DateTime.UtcNow;

@@ -1,7 +1,8 @@
 -- warm_render
 local WARMPORT = {{WARMPORT:int}}
+local YEAR = {{YEAR:string}}
 
--- Stays up and renders one look after another: /warm/job answers the next job or nil, and
+-- Stays up and renders one look after another: /warm/job answers this year's next job or nil, and
 -- /warm/done tells the launcher the frame the client shares now shows that job's look.
 --@dress
 
@@ -10,7 +11,7 @@ local player = game:GetService("Players"):CreateLocalPlayer(1)
 local camera = game.Workspace.CurrentCamera
 game:GetService("RunService"):Run()
 while true do
-	local ok, job = pcall(function() return loadfile(jobs .. "job")() end)
+	local ok, job = pcall(function() return loadfile(jobs .. "job?year=" .. YEAR)() end)
 	if ok and job ~= nil then
 		player:LoadCharacter()
 		local character = player.Character
