@@ -405,7 +405,7 @@ namespace RevivalLauncher.Hosting
 
         // Keep Windows from reporting an ICMP port-unreachable as WSAECONNRESET
         // on the socket's next receive.
-        static void IgnoreConnectionResets(Socket socket)
+        internal static void IgnoreConnectionResets(Socket socket)
         {
             const int SIO_UDP_CONNRESET = unchecked((int)0x9800000C);
             // A failure is ignored and the socket is used as it is.

@@ -30,6 +30,8 @@ internal sealed class WebsiteConnection : IAsyncDisposable
         // sender Upload accepts.
         using var browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         game = (IPEndPoint) browser.Client.LocalEndPoint!;
+        // Data sent before the game binds that port must not end Upload's next receive.
+        Relay.IgnoreConnectionResets(local.Client);
     }
 
     public static async Task<WebsiteConnection> OpenAsync(Uri site, string token)
@@ -106,10 +108,14 @@ internal sealed class WebsiteConnection : IAsyncDisposable
     {
         stop.Cancel();
         web.Abort();
-        // Both loops must finish before the socket they use is closed.
-        await Completion;
-        local.Close();
-        web.Dispose();
-        stop.Dispose();
+        // Both loops must finish before the socket they use is closed, and it is closed even when
+        // a loop failed.
+        try { await Completion; }
+        finally
+        {
+            local.Close();
+            web.Dispose();
+            stop.Dispose();
+        }
     }
 }
