@@ -33,12 +33,14 @@ namespace RevivalLauncher.Hosting
             };
             int parametersSize = Marshal.SizeOf(typeof(ActivationParams));
             IntPtr parameters = Marshal.AllocHGlobal(parametersSize);
-            IntPtr blob = Marshal.AllocHGlobal(16);
+            // The PROPVARIANT is 16 bytes on x86 and 24 on x64, where its pointer sits at 16.
+            int blobSize = 8 + 2 * IntPtr.Size;
+            IntPtr blob = Marshal.AllocHGlobal(blobSize);
             try
             {
                 // false: the memory is fresh, so there is no old structure to free.
                 Marshal.StructureToPtr(activation, parameters, false);
-                for (int i = 0; i < 16; i++) Marshal.WriteByte(blob, i, 0);
+                for (int i = 0; i < blobSize; i++) Marshal.WriteByte(blob, i, 0);
                 // VT_BLOB, cbSize at offset 8, pBlobData at offset 12 on
                 // x86 / 16 on x64 (pointer-aligned).
                 Marshal.WriteInt16(blob, 0, 65);
