@@ -260,8 +260,11 @@ namespace RevivalLauncher
 					catch
 					{
 						// If the script fails, the place listener is stopped at once so it doesn't
-						// wait out its 90 seconds. The error is then rethrown.
+						// wait out its 90 seconds, and the COM objects are released as End2007 does,
+						// so the game they started can close. The error is then rethrown.
 						try { placeListener?.Stop(); } catch { }
+						try { Marshal.FinalReleaseComObject(createdGame); } catch (Exception) { }
+						try { Marshal.FinalReleaseComObject(revival); } catch (Exception) { }
 						throw;
 					}
 					Process? process = null;
