@@ -49,6 +49,8 @@ namespace RevivalLauncher
                         info.Text = ex.Message;
                         return;
                     }
+                    // A dialog closed while the code was on its way opens no link page.
+                    if (form.IsDisposed || !form.Visible) return;
 
                     // Splits the code after its fourth character, so "ABCD1234" shows as
                     // "ABCD-1234"; a code shorter than four characters throws here.

@@ -95,7 +95,10 @@ namespace RevivalLauncher
                 System.Diagnostics.Debug.WriteLine("[Cron start] process wait timed out");
             }
             // The scan output is not read here. This path returns null whether the process exited
-            // or the wait timed out.
+            // or the wait timed out; a scan still running goes on and writes its output for the
+            // next call, and only its handle is let go.
+            process.Dispose();
+            cts.Dispose();
             return null;
         }
     }

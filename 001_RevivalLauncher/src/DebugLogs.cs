@@ -87,7 +87,7 @@ namespace RevivalLauncher
                 using Process p = Process.GetProcessById(id);
                 return !p.HasExited && p.ProcessName.StartsWith("Roblox", StringComparison.OrdinalIgnoreCase);
             }
-            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) {
+            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) {
                 return false;
             }
         }

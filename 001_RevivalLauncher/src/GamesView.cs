@@ -181,7 +181,10 @@ public sealed class GamesView : UserControl
             Cursor = Cursors.Hand,
         }, 0, 0, width, picture);
         thumb.Click += (_, _) => OpenWebsite(settings, $"Place.aspx?id={game.Id}", Say);
-        new ToolTip().SetToolTip(thumb, "See this game on the website");
+        ToolTip tip = new ToolTip();
+        tip.SetToolTip(thumb, "See this game on the website");
+        // The tile's tooltip goes with it when a refresh disposes the tile.
+        thumb.Disposed += (_, _) => tip.Dispose();
         if (pictures.TryGetValue(game.Id, out Image? existing))
         {
             thumb.Image = existing;

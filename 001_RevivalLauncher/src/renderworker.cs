@@ -36,8 +36,8 @@ namespace RevivalLauncher
                             var watch = Stopwatch.StartNew();
                             try
                             {
-                                Bitmap render = await client.Render(settings, work.Outfit, work.PlaceId, work.Revision);
-                                MemoryStream png = new MemoryStream();
+                                using Bitmap render = await client.Render(settings, work.Outfit, work.PlaceId, work.Revision);
+                                using MemoryStream png = new MemoryStream();
                                 render.Save(png, System.Drawing.Imaging.ImageFormat.Png);
                                 var content = new ByteArrayContent(png.ToArray());
                                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
