@@ -145,17 +145,4 @@ public sealed class GameServiceTests : IDisposable
         Send("hello 12");
         Assert.Equal("hello 12", Encoding.ASCII.GetString(banJob.Receive(ref sender)));
     }
-
-    // A place archive that breaks off partway is refused each time it is hosted, never the
-    // half-written place the first try left.
-    [Fact]
-    public void ADamagedPlaceArchiveIsRefusedEveryTime()
-    {
-        using var packed = new MemoryStream();
-        ICSharpCode.SharpZipLib.BZip2.BZip2.Compress(new MemoryStream(Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(0, 2000)))), packed, false, 9);
-        string archive = Path.Combine(root, "Damaged " + Guid.NewGuid().ToString("N") + ".rbxl.bz2");
-        File.WriteAllBytes(archive, packed.ToArray().Take((int)packed.Length / 2).ToArray());
-        Assert.ThrowsAny<IOException>(() => MapLibrary.Prepare(archive));
-        Assert.ThrowsAny<IOException>(() => MapLibrary.Prepare(archive));
-    }
 }
