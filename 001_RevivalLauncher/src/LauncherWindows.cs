@@ -49,6 +49,7 @@ namespace RevivalLauncher
 
         private void Watch(Form form)
         {
+            MainForm = form;
             form.FormClosed += delegate
             {
                 // The window is being closed on purpose to switch to the other one
@@ -62,8 +63,11 @@ namespace RevivalLauncher
         private void Switch(Form from, Action open)
         {
             // Set while closing so the FormClosed handler doesn't end the application. It is
-            // cleared before the next window opens, so closing that one exits normally.
+            // cleared before the next window opens, so closing that one exits normally. The
+            // context lets go of the closing form too, so closing it doesn't end the message loop;
+            // the next window becomes the main form.
             switching = true;
+            MainForm = null;
             if (advanced != null) { advanced.Close(); }
             from.Close();
             switching = false;
