@@ -62,7 +62,7 @@ namespace RevivalLauncher.Hosting
                     // A refusal's body carries the site's JSON "error" text, as its other answers do.
                     Match length = Regex.Match(head, @"\r\nContent-Length: *(\d{1,4})\r\n", RegexOptions.IgnoreCase);
                     byte[] body = new byte[length.Success ? int.Parse(length.Groups[1].Value) : 0];
-                    for (int at = 0, read = 1; at < body.Length && read > 0; at += read) read = await stream.ReadAsync(body, at, body.Length - at);
+                    await Fill(stream, body, 0, body.Length, CancellationToken.None);
                     SiteClient.Error refusal = null;
                     try { refusal = System.Text.Json.JsonSerializer.Deserialize<SiteClient.Error>(body); } catch { }
                     if (refusal?.error != null) throw new SiteClient.SiteException(refusal.error);
