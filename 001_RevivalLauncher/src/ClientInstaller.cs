@@ -26,6 +26,9 @@ namespace RevivalLauncher
         /// </summary>
         private const string InstallMarker = "revival-install.json";
 
+        /// <summary>A recipe in a format this build can't read: the message reaches the user instead of an old or missing client.</summary>
+        private const string TooOld = "This TalriVia is too old for the website's games. Update TalriVia.";
+
         private static string Cache
         {
             get
@@ -51,7 +54,7 @@ namespace RevivalLauncher
             }
             catch (Exception e) when (e is HttpRequestException || e is IOException ||
                 e is TaskCanceledException || e is JsonException || e is KeyNotFoundException ||
-                e is InvalidOperationException)
+                e is InvalidOperationException && e.Message != TooOld)
             {
                 Log(client.Year + ": couldn't get the recipe (" + e.Message + ")");
                 recipe = null;
@@ -196,7 +199,7 @@ namespace RevivalLauncher
                     // Only format 14 is understood. Any other value stops the install with an
                     // update message rather than misreading the fields.
                     if (root.GetProperty("patchVersion").GetInt32() != 14)
-                        throw new InvalidOperationException("This TalriVia is too old for the website's games. Update TalriVia.");
+                        throw new InvalidOperationException(TooOld);
                     var packs = new List<Pack>();
                     foreach (var pack in root.GetProperty("packs").EnumerateArray())
                         packs.Add(new Pack(pack.GetProperty("url").GetString(), pack.GetProperty("sha256").GetString(),

@@ -79,19 +79,19 @@ namespace RevivalLauncher
                             var watch = Stopwatch.StartNew();
                             try
                             {
-                                Bitmap raw = await client.Thumbnail(settings, thumb.ItemKind, thumb.ItemName, thumb.Client);
+                                using Bitmap raw = await client.Thumbnail(settings, thumb.ItemKind, thumb.ItemName, thumb.Client);
                                 // Every thumbnail is stretched to 420x420 whatever the raw size,
                                 // so non-square renders lose their aspect ratio.
-                                Bitmap scaled = new Bitmap(420, 420);
+                                using Bitmap scaled = new Bitmap(420, 420);
                                 using (var g = System.Drawing.Graphics.FromImage(scaled))
                                 {
                                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                                     g.DrawImage(raw, 0, 0, 420, 420);
                                 }
-                                // The raw bitmap is disposed only on the success path; an
-                                // exception before this line leaves it to the finalizer.
+                                // The raw bitmap is let go before the save and upload; on an
+                                // exception the using declarations release both bitmaps.
                                 raw.Dispose();
-                                MemoryStream png = new MemoryStream();
+                                using MemoryStream png = new MemoryStream();
                                 scaled.Save(png, System.Drawing.Imaging.ImageFormat.Png);
                                 scaled.Dispose();
                                 var content = new ByteArrayContent(png.ToArray());
@@ -145,7 +145,7 @@ namespace RevivalLauncher
             string rbxl = Path.Combine(Path.GetTempPath(), id + ".rbxl");
             // Reported text has every character outside letters, digits and underscore turned into
             // an underscore, so it stays a single query value after the marker.
-            string lua = "local function report(s) pcall(function() loadfile('http://localhost:53600/launcher/log?msg=" + id + "'..string.gsub(tostring(s),'[^a-zA-Z0-9_]','_'))() end) end local p=Instance.new('Part') p.Name='SharedProbe' p.Anchored=true p.Parent=game.Workspace local ok,err=pcall(function() game:Save('http://localhost:5131/save') end) report('SAVE_'..tostring(ok)..'_'..tostring(err)) delay(0,function() report('EDIT_SCHEDULER_BEGIN') wait(2) report('EDIT_SCHEDULER_RESUMED') p.Position=Vector3.new(1,2,3) end)";
+            string lua = "local function report(s) pcall(function() loadfile('http://localhost:53600/launcher/log?msg=" + id + "'..string.gsub(tostring(s),'[^a-zA-Z0-9_]','_'))() end) end local p=Instance.new('Part') p.Name='SharedProbe' p.Anchored=true p.Parent=game.Workspace local ok,err=pcall(function() game:Save('" + rbxl.Replace("\\", "\\\\") + "') end) report('SAVE_'..tostring(ok)..'_'..tostring(err)) delay(0,function() report('EDIT_SCHEDULER_BEGIN') wait(2) report('EDIT_SCHEDULER_RESUMED') p.Position=Vector3.new(1,2,3) end)";
             using (var process = ClientProfile.All[1].Launch(settings, "http://localhost:53600", lua, null, ProcessWindowStyle.Hidden, new System.Collections.Generic.Dictionary<string, string> { { "WELMEVO_HIDDEN", "1" } }, false, true, true, null))
             {
                 try
