@@ -26,7 +26,9 @@ namespace RevivalLauncher
         /// </summary>
         private const string InstallMarker = "revival-install.json";
 
-        /// <summary>A recipe in a format this build can't read: the message reaches the user instead of an old or missing client.</summary>
+        /// <summary>
+        /// Said for a recipe in a format this build can't read. It reaches the user, unlike the other recipe errors.
+        /// </summary>
         private const string TooOld = "This TalriVia is too old for the website's games. Update TalriVia.";
 
         private static string Cache
