@@ -283,13 +283,13 @@ namespace RevivalLauncher
             int port = await RevivalLauncher.Hosting.PlaceQuery.RegisterAsync(
                 join.Host, join.Port, join.Place, join.UserId, client.Year, delegate { progress("Starting " + join.PlaceName + ", just a moment..."); }, join.Proof);
 
-            string relayEndpoint = join.RelayToken;
+            string relayToken = join.RelayToken;
             // The relay is tried only when registration gave no port and the site supplied a relay
             // token. A zero port without a token falls through to the error below.
-            if (port == 0 && relayEndpoint != null && relayEndpoint.Length > 0)
+            if (port == 0 && relayToken != null && relayToken.Length > 0)
             {
                 progress("Connecting through the website...");
-                RevivalLauncher.Hosting.WebsiteConnection relay = await RevivalLauncher.Hosting.WebsiteConnection.OpenAsync(site ?? SiteClient.Base(settings), relayEndpoint);
+                RevivalLauncher.Hosting.WebsiteConnection relay = await RevivalLauncher.Hosting.WebsiteConnection.OpenAsync(site ?? SiteClient.Base(settings), relayToken);
                 try
                 {
                     using (Process game = GameJoin.Launch(settings, client, "127.0.0.1", relay.Port, relay.ClientPort,
@@ -300,7 +300,7 @@ namespace RevivalLauncher
                         await ConfirmStarted(game);
                         // Every reason to leave ends the session: the client closing on its
                         // own or the relay collapsing.
-                        GamePresence connection = new GamePresence(settings, join.PresenceToken, site);
+                        GamePresence presence = new GamePresence(settings, join.PresenceToken, site);
                         try
                         {
                             // The status window goes away only after the client is confirmed
@@ -319,7 +319,7 @@ namespace RevivalLauncher
                         }
                         finally
                         {
-                            if (connection != null) await connection.DisposeAsync();
+                            if (presence != null) await presence.DisposeAsync();
                         }
                     }
                 }
