@@ -201,7 +201,7 @@ namespace RevivalLauncher
                     frame = Native.FindMainFrame(client.Id);
                     view = frame == IntPtr.Zero ? IntPtr.Zero : Native.FindRenderView(frame);
                     if (view != IntPtr.Zero) break;
-                    await TaskEx.Delay(250);
+                    await Task.Delay(250);
                 }
                 if (view == IntPtr.Zero)
                     throw new InvalidOperationException("The preview client didn't start.");
@@ -281,7 +281,7 @@ namespace RevivalLauncher
         {
             var until = DateTime.UtcNow + timeout;
             while (!HasFrame && !IsDisposed && DateTime.UtcNow < until)
-                await TaskEx.Delay(50);
+                await Task.Delay(50);
             return HasFrame;
         }
 

@@ -87,7 +87,7 @@ namespace RevivalLauncher
             cts = new System.Threading.CancellationTokenSource(System.TimeSpan.FromSeconds(3));
             try
             {
-                await Proc.WaitForExitAsync(process, cts.Token);
+                await process.WaitForExitAsync(cts.Token);
                 System.Diagnostics.Debug.WriteLine("[Cron start] process exited");
             }
             catch (System.OperationCanceledException)

@@ -123,7 +123,7 @@ namespace RevivalLauncher
                     }
                     // Two-second back-off, reached only when both queues were empty or the worker
                     // is disabled.
-                    await TaskEx.Delay(2000);
+                    await Task.Delay(2000);
                 }
             }
         }
@@ -152,7 +152,7 @@ namespace RevivalLauncher
                 {
                     // Fixed wait covering the save attempt plus the scheduled callback's
                     // two-second pause.
-                    await TaskEx.Delay(12000);
+                    await Task.Delay(12000);
                     foreach (string line in System.Linq.Enumerable.Where(File.ReadLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RobloxRevival", "revival.log")), l => l.Contains(id))) Console.WriteLine(line);
                     Console.WriteLine("Saved file exists: " + File.Exists(rbxl));
                 }

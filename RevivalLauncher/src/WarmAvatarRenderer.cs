@@ -120,7 +120,7 @@ namespace RevivalLauncher {
                         if (session.FrameView==null) session.FrameView=session.Frames.CreateViewAccessor(0,0,MemoryMappedFileAccess.Read);
                         if (session.FrameView.ReadInt32(0L)==1448100428) return true;
                     } catch (FileNotFoundException) {}
-                    await TaskEx.Delay(100);
+                    await Task.Delay(100);
                 }
                 session.Dispose(); return false;
             } catch { session.Dispose(); return false; }
@@ -139,7 +139,7 @@ namespace RevivalLauncher {
                 var tcs=new TaskCompletionSource<Bitmap>();
                 var job=new WarmJob(Guid.NewGuid().ToString("N"),look.ToLua(),tcs);
                 session.CurrentJob=job;
-                using (var cts=CancelSource.After(timeoutMs))
+                using (var cts=new CancellationTokenSource(timeoutMs))
                 using (cts.Token.Register(delegate { tcs.TrySetResult(null); })) {
                     var bmp=await tcs.Task;
                     session.CurrentJob=null;
