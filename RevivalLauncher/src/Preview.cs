@@ -276,7 +276,7 @@ namespace RevivalLauncher
                         Thread.Sleep(250);
                     }
                     // Reports what the client sees after joining, every second and a half.
-                    var sky = "delay(0, function() for i = 1, 40 do wait(1.5) "
+                    var probe = "delay(0, function() for i = 1, 40 do wait(1.5) "
                         + "local sky = 0 for _, c in pairs(game.Lighting:GetChildren()) do if c.className == 'Sky' then sky = sky + 1 end end "
                         + "pcall(function() loadfile('http://localhost:53600/launcher/log?msg=probe_" + name + "_' .. i .. '_parts_' .. table.getn(game.Workspace:GetChildren()) "
                         + ".. '_sky_' .. sky .. '_char_' .. tostring(game.Players.LocalPlayer.Character ~= nil) .. '_amb_' .. math.floor(game.Lighting.Ambient.g * 100) .. '_tiles_' .. table.getn(game.Workspace:GetChildren()) "
@@ -298,7 +298,7 @@ namespace RevivalLauncher
                     if (mode == "smooth")
                         script += " delay(10, function() for round = 1, 8 do local last, changes, big = nil, 0, 0 local t0 = tick() while tick() - t0 < 3 do pcall(function() local x = game.Workspace.Slider.Position.x if last ~= nil and x ~= last then changes = changes + 1 if math.abs(x - last) > big then big = math.abs(x - last) end end last = x end) wait(0.05) end pcall(function() loadfile('http://localhost:53600/launcher/log?n=' .. tick() .. '&msg=smooth_r' .. round .. '_changes' .. changes .. '_maxjump' .. math.floor(big * 10))() end) end end)";
                     // Ban test: the host gives an in-game ban command once the other player is in.
-                    script = "msgSeen = '' " + sky + " " + script + (name == "Hosty" ? " delay(0, function() wait(14) pcall(function() game:GetService('Players'):Chat(':ban Victim') end) end)" : "");
+                    script = "msgSeen = '' " + probe + " " + script + (name == "Hosty" ? " delay(0, function() wait(14) pcall(function() game:GetService('Players'):Chat(':ban Victim') end) end)" : "");
                     var env = new Dictionary<string, string> { ["WELMEVO_PREVIEW"] = "1", ["WELMEVO_DEBUG_LOG"] = "1" };
                     var process = profile.Launch(settings, settings.BaseUrl, script, null, ProcessWindowStyle.Hidden, env);
                     Console.WriteLine(name + ": pid " + process.Id);
