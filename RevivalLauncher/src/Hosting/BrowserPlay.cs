@@ -309,7 +309,7 @@ internal sealed partial class BrowserPlay : IDisposable
     {
         var page = new byte[27 + 255];
         var gathered = new MemoryStream();
-        var rest = 0;
+        var packets = 0;
         for (;;)
         {
             if (!await FullyRead(ogg, page, 27, cancel)) return;
@@ -330,10 +330,10 @@ internal sealed partial class BrowserPlay : IDisposable
                 // pages.
                 if (page[i] != 255)                                  // a packet ends here
                 {
-                    // `rest` counts finished packets. Packets 0 and 1 are the OpusHead and
+                    // `packets` counts finished packets. Packets 0 and 1 are the OpusHead and
                     // OpusTags headers and are never sent.
-                    if (rest >= 2 && gathered.Length > 0) await link.SendAsync(0x41, gathered.ToArray(), cancel);
-                    rest++;
+                    if (packets >= 2 && gathered.Length > 0) await link.SendAsync(0x41, gathered.ToArray(), cancel);
+                    packets++;
                     gathered.SetLength(0);
                 }
             }
@@ -444,9 +444,9 @@ internal sealed partial class BrowserPlay : IDisposable
         finally { bitmap.UnlockBits(data); }
         var encoder = ImageCodecInfo.GetImageEncoders().First(c => c.MimeType == "image/jpeg");
         using var parameters = new EncoderParameters(1) { Param = { [0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality) } };
-        using var out_ = new MemoryStream();
-        bitmap.Save(out_, encoder, parameters);
-        return out_.ToArray();
+        using var output = new MemoryStream();
+        bitmap.Save(output, encoder, parameters);
+        return output.ToArray();
     }
 
     private static void ApplyInput(MemoryMappedViewAccessor input, byte[] json, bool guest)
