@@ -100,7 +100,7 @@ internal sealed partial class BrowserPlay : IDisposable
         var script = LuaScript.Render(client.Year, "join", new()
         {
             ["IP"] = LuaScript.Host("127.0.0.1"), ["PORT"] = LuaScript.Int(hello.GamePort, 1, 65535),
-            ["USERID"] = LuaScript.Int((int)MathEx.Clamp(hello.UserId, 1L, 2147483647L), 1, int.MaxValue),
+            ["USERID"] = LuaScript.Int((int)MathEx.Clamp(hello.UserId, 1L, int.MaxValue), 1, int.MaxValue),
             ["USERNAME"] = LuaScript.UserName(hello.UserName ?? "Player"),
             ["APPEARANCE"] = appearance.ToLua(), ["CLIENTPORT"] = LuaScript.Int(registered, 0, 65535),
         });
@@ -188,7 +188,7 @@ internal sealed partial class BrowserPlay : IDisposable
                     try { pcm.Write(data); pcm.Flush(); }
                     catch (Exception e) when (e is IOException or ObjectDisposedException) { }
                 };
-                await link.SendJsonAsync(85, new { rate = 48000, channels = 2 }, cancel.Token);
+                await link.SendJsonAsync(85, new { rate = ProcessAudio.Rate, channels = ProcessAudio.Channels }, cancel.Token);
                 _ = TaskEx.Run(() => SendOpus(soundEncoder!.StandardOutput.BaseStream, link, cancel.Token));
             }
             else if (hello.Sound) options.Log("Browser play: this Windows can't record a game's sound; playing without it.");
@@ -296,7 +296,7 @@ internal sealed partial class BrowserPlay : IDisposable
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true,
         };
         foreach (var a in new[] { "-hide_banner", "-loglevel", "error",
-            "-f", "s16le", "-ar", 48000.ToString(), "-ac", 2.ToString(), "-i", "pipe:0",
+            "-f", "s16le", "-ar", ProcessAudio.Rate.ToString(), "-ac", ProcessAudio.Channels.ToString(), "-i", "pipe:0",
             "-c:a", "libopus", "-b:a", "64k", "-application", "lowdelay", "-frame_duration", "20", "-page_duration", "20000",
             "-flush_packets", "1", "-f", "ogg", "pipe:1" })
             ProcessExtensions.AddArgument(start, a);
