@@ -532,7 +532,7 @@ internal sealed partial class BrowserPlay : IDisposable
         {
             var telegram = new byte[5];
             telegram[0] = type;
-            LittleEndian.WriteInt32(telegram, 1, payload.Length);
+            BinaryPrimitives.WriteInt32LittleEndian(telegram.AsSpan(1), payload.Length);
             // Header and payload are written under one lock, so video, sound and state messages
             // from different tasks never interleave.
             await writing.WaitAsync(cancel);
@@ -552,7 +552,7 @@ internal sealed partial class BrowserPlay : IDisposable
         {
             var head = new byte[5];
             if (!await ReadExactly(head, cancel)) return null;
-            var size = LittleEndian.ReadInt32(head, 1);
+            var size = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(1));
             // The limit is checked before allocating, so a bad length can't make the server
             // allocate a huge buffer.
             if (size is < 0 or > 65536) return null;                 // nothing the viewer sends is that large
