@@ -298,9 +298,9 @@ namespace RevivalLauncher.Hosting
                 if(!otherClient && index >= places().Count) return;
                 if(otherClient)
                 {
-                    byte[] met = Encoding.ASCII.GetBytes(
+                    byte[] wrongClient = Encoding.ASCII.GetBytes(
                         $"LBX1 CLIENT {serverClient}");
-                    try { pub.Send(met, met.Length, packet.RemoteEndPoint); }
+                    try { pub.Send(wrongClient, wrongClient.Length, packet.RemoteEndPoint); }
                     catch(SocketException) { }
                     return;
                 }
