@@ -11,7 +11,7 @@ internal sealed class WebsiteConnection : IAsyncDisposable
     /// <summary>
     /// Largest UDP payload over IPv4: 65535 minus 20 IP header bytes minus 8 UDP header bytes.
     /// </summary>
-    private const int Maximum = 65507;
+    private const int MaxDatagram = 65507;
     private readonly IPEndPoint game;
     public int Port => ((IPEndPoint) local.Client.LocalEndPoint!).Port;
     public int ClientPort => game.Port;
@@ -28,8 +28,8 @@ internal sealed class WebsiteConnection : IAsyncDisposable
     {
         // This picks a free loopback port and releases it at once. That port becomes the only
         // sender Upload accepts.
-        using var browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        game = (IPEndPoint) browser.Client.LocalEndPoint!;
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        game = (IPEndPoint) probe.Client.LocalEndPoint!;
         // Data sent before the game binds that port must not end Upload's next receive.
         Relay.IgnoreConnectionResets(local.Client);
     }
@@ -94,7 +94,7 @@ internal sealed class WebsiteConnection : IAsyncDisposable
 
     private async Task Download()
     {
-        byte[] buffer = new byte[Maximum];
+        byte[] buffer = new byte[MaxDatagram];
         while (!stop.IsCancellationRequested)
         {
             int length = await web.ReceiveBinaryAsync(buffer, stop.Token);
