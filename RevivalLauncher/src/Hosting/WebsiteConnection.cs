@@ -59,7 +59,7 @@ internal sealed class WebsiteConnection : IAsyncDisposable
             }
 
             // Cleanup failures are dropped so the original failure is the one reported.
-            throw CloseLauncher.Site(failure);
+            throw ConnectionFailure.Site(failure);
         }
     }
 

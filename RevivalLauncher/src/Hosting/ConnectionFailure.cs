@@ -3,7 +3,7 @@ using System;
 namespace RevivalLauncher.Hosting
 {
     /// <summary>What the launcher tells the player when a connection it needs has failed.</summary>
-    internal static class CloseLauncher
+    internal static class ConnectionFailure
     {
         /// <summary>
         /// A failed website relay as the message the status window shows; the site's own
