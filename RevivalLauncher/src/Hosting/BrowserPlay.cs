@@ -100,7 +100,7 @@ internal sealed partial class BrowserPlay : IDisposable
         var script = LuaScript.Render(client.Year, "join", new()
         {
             ["IP"] = LuaScript.Host("127.0.0.1"), ["PORT"] = LuaScript.Int(hello.GamePort, 1, 65535),
-            ["USERID"] = LuaScript.Int((int)MathEx.Clamp(hello.UserId, 1L, 2147483647L), 1, int.MaxValue),
+            ["USERID"] = LuaScript.Int((int)MathEx.Clamp(hello.UserId, 1L, int.MaxValue), 1, int.MaxValue),
             ["USERNAME"] = LuaScript.UserName(hello.UserName ?? "Player"),
             ["APPEARANCE"] = appearance.ToLua(), ["CLIENTPORT"] = LuaScript.Int(registered, 0, 65535),
         });
@@ -188,7 +188,7 @@ internal sealed partial class BrowserPlay : IDisposable
                     try { pcm.Write(data); pcm.Flush(); }
                     catch (Exception e) when (e is IOException or ObjectDisposedException) { }
                 };
-                await link.SendJsonAsync(85, new { rate = 48000, channels = 2 }, cancel.Token);
+                await link.SendJsonAsync(85, new { rate = ProcessAudio.Rate, channels = ProcessAudio.Channels }, cancel.Token);
                 _ = TaskEx.Run(() => SendOpus(soundEncoder!.StandardOutput.BaseStream, link, cancel.Token));
             }
             else if (hello.Sound) options.Log("Browser play: this Windows can't record a game's sound; playing without it.");
@@ -296,7 +296,7 @@ internal sealed partial class BrowserPlay : IDisposable
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true,
         };
         foreach (var a in new[] { "-hide_banner", "-loglevel", "error",
-            "-f", "s16le", "-ar", 48000.ToString(), "-ac", 2.ToString(), "-i", "pipe:0",
+            "-f", "s16le", "-ar", ProcessAudio.Rate.ToString(), "-ac", ProcessAudio.Channels.ToString(), "-i", "pipe:0",
             "-c:a", "libopus", "-b:a", "64k", "-application", "lowdelay", "-frame_duration", "20", "-page_duration", "20000",
             "-flush_packets", "1", "-f", "ogg", "pipe:1" })
             ProcessExtensions.AddArgument(start, a);
@@ -309,7 +309,7 @@ internal sealed partial class BrowserPlay : IDisposable
     {
         var page = new byte[27 + 255];
         var gathered = new MemoryStream();
-        var rest = 0;
+        var packets = 0;
         for (;;)
         {
             if (!await FullyRead(ogg, page, 27, cancel)) return;
@@ -330,10 +330,10 @@ internal sealed partial class BrowserPlay : IDisposable
                 // pages.
                 if (page[i] != 255)                                  // a packet ends here
                 {
-                    // `rest` counts finished packets. Packets 0 and 1 are the OpusHead and
+                    // `packets` counts finished packets. Packets 0 and 1 are the OpusHead and
                     // OpusTags headers and are never sent.
-                    if (rest >= 2 && gathered.Length > 0) await link.SendAsync(0x41, gathered.ToArray(), cancel);
-                    rest++;
+                    if (packets >= 2 && gathered.Length > 0) await link.SendAsync(0x41, gathered.ToArray(), cancel);
+                    packets++;
                     gathered.SetLength(0);
                 }
             }
@@ -444,9 +444,9 @@ internal sealed partial class BrowserPlay : IDisposable
         finally { bitmap.UnlockBits(data); }
         var encoder = ImageCodecInfo.GetImageEncoders().First(c => c.MimeType == "image/jpeg");
         using var parameters = new EncoderParameters(1) { Param = { [0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality) } };
-        using var out_ = new MemoryStream();
-        bitmap.Save(out_, encoder, parameters);
-        return out_.ToArray();
+        using var output = new MemoryStream();
+        bitmap.Save(output, encoder, parameters);
+        return output.ToArray();
     }
 
     private static void ApplyInput(MemoryMappedViewAccessor input, byte[] json, bool guest)
@@ -532,7 +532,7 @@ internal sealed partial class BrowserPlay : IDisposable
         {
             var telegram = new byte[5];
             telegram[0] = type;
-            LittleEndian.WriteInt32(telegram, 1, payload.Length);
+            BinaryPrimitives.WriteInt32LittleEndian(telegram.AsSpan(1), payload.Length);
             // Header and payload are written under one lock, so video, sound and state messages
             // from different tasks never interleave.
             await writing.WaitAsync(cancel);
@@ -552,7 +552,7 @@ internal sealed partial class BrowserPlay : IDisposable
         {
             var head = new byte[5];
             if (!await ReadExactly(head, cancel)) return null;
-            var size = LittleEndian.ReadInt32(head, 1);
+            var size = BinaryPrimitives.ReadInt32LittleEndian(head.AsSpan(1));
             // The limit is checked before allocating, so a bad length can't make the server
             // allocate a huge buffer.
             if (size is < 0 or > 65536) return null;                 // nothing the viewer sends is that large
