@@ -281,9 +281,9 @@ namespace RevivalLauncher
                 partButtons[part].BackColor = BrickColors.ToColor(working.BodyColors[part]);
                 partButtons[part].BorderStyle = part == selectedPart ? BorderStyle.Fixed3D : BorderStyle.FixedSingle;
             }
-            var colorName = BrickColors.Classic.FirstOrDefault(c => c.Id == working.BodyColors[selectedPart]);
+            var color = BrickColors.Classic.FirstOrDefault(c => c.Id == working.BodyColors[selectedPart]);
             selectionLabel.Text = "Selected: " + Appearance.PartNames[selectedPart] + "  -  "
-                + (colorName != null ? colorName.Name : working.BodyColors[selectedPart].ToString());
+                + (color != null ? color.Name : working.BodyColors[selectedPart].ToString());
             if (sendToClients)
             {
                 working.WriteForClients();
@@ -416,11 +416,11 @@ namespace RevivalLauncher
                 var chosen = current();
                 // The worn item is selected again; if it is not in the filtered list, "None" is
                 // selected instead.
-                var entry2 = list.Items.Cast<ListViewItem>().FirstOrDefault(r => (r.Tag as ItemCatalog.Item)?.Name == chosen)
+                var selected = list.Items.Cast<ListViewItem>().FirstOrDefault(r => (r.Tag as ItemCatalog.Item)?.Name == chosen)
                              ?? none;
-                entry2.Selected = true;
-                entry2.EnsureVisible();
-                info.Text = (entry2.Tag as ItemCatalog.Item) is ItemCatalog.Item it
+                selected.Selected = true;
+                selected.EnsureVisible();
+                info.Text = (selected.Tag as ItemCatalog.Item) is ItemCatalog.Item it
                     ? it.DisplayName + "\n" + it.Description : "Nothing worn.";
                 list.EndUpdate();
                 updating = false;
