@@ -306,11 +306,11 @@ internal sealed class MainForm : Form
         button.Enabled = false;
         await Try(async () =>
         {
-            var year = (ClientProfile)hostClient.SelectedItem;
-            await UriLaunch.CheckClient(settings, year, Say);
+            var profile = (ClientProfile)hostClient.SelectedItem;
+            await UriLaunch.CheckClient(settings, profile, Say);
             var maps = settings.HostPlaces.Select(name => UriLaunch.MapFor(settings, new() { ["place"] = name })).ToList();
             // Listed on the website under its first place's name.
-            var hosting = new GameService(new GameService.Options(year, settings, settings.HostPort, settings.MaxPlayers, settings.BannedIds)
+            var hosting = new GameService(new GameService.Options(profile, settings, settings.HostPort, settings.MaxPlayers, settings.BannedIds)
             { SiteName = settings.ListServersOnSite ? (maps.FirstOrDefault() is { } first ? MapLibrary.DisplayName(first) : "Baseplate") : null });
             hosting.Log += line => BeginInvoke(new Action(() => hostLog.AppendText(line + Environment.NewLine)));
             try { hosting.Host(maps); }
@@ -324,10 +324,10 @@ internal sealed class MainForm : Form
 
     private void Customize()
     {
-        var year = Client;
-        using var form = new CustomizeForm(settings, year, settings.PlayerName);
+        var profile = Client;
+        using var form = new CustomizeForm(settings, profile, settings.PlayerName);
         if (form.ShowDialog(this) != DialogResult.OK) return;
-        if (year.Year == "2007") settings.Appearance2007 = form.Result;
+        if (profile.Year == "2007") settings.Appearance2007 = form.Result;
         else settings.Appearance = form.Result;
         settings.Save();
         ShowLook(form.Portrait);
