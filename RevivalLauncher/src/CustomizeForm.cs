@@ -420,7 +420,7 @@ namespace RevivalLauncher
                              ?? none;
                 selected.Selected = true;
                 selected.EnsureVisible();
-                info.Text = (selected.Tag as ItemCatalog.Item) is ItemCatalog.Item it
+                info.Text = selected.Tag is ItemCatalog.Item it
                     ? it.DisplayName + "\n" + it.Description : "Nothing worn.";
                 list.EndUpdate();
                 updating = false;
