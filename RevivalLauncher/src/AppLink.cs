@@ -30,11 +30,11 @@ namespace RevivalLauncher
 
                 var title = Ui.At(new Label { Text = "Link VetraBLOX to your account", Font = new Font("Segoe UI", 12f, FontStyle.Bold) }, 16, 14, 350, 26);
                 var info = Ui.At(new Label { Text = "Getting a code...", ForeColor = Color.DimGray }, 16, 44, 350, 54);
-                var code = Ui.At<Label>(new Label { Font = new Font("Consolas", 20f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, ForeColor = Ui.Accent }, 16, 98, 348, 40);
+                var code = Ui.At(new Label { Font = new Font("Consolas", 20f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, ForeColor = Ui.Accent }, 16, 98, 348, 40);
                 // The button starts with an empty handler and stays disabled until a code is
                 // known; the real handler is added in Shown.
-                var again = Ui.At<Button>(Ui.Button("Open the website again", (s, e) => { }), 16, 148, 170, 28);
-                var cancel = Ui.At<Button>(Ui.Button("Cancel", (s, e) => form.Close()), 284, 148, 80, 28);
+                var again = Ui.At(Ui.Button("Open the website again", (s, e) => { }), 16, 148, 170, 28);
+                var cancel = Ui.At(Ui.Button("Cancel", (s, e) => form.Close()), 284, 148, 80, 28);
                 again.Enabled = false;
 
                 form.Controls.AddRange(new Control[] { title, info, code, again, cancel });
