@@ -175,34 +175,34 @@ namespace RevivalLauncher
         {
             try
             {
-                string releasePath = Path.Combine(SettingsFolder(true), "settings.json");
-                string betaPath = Path.Combine(SettingsFolder(false), "settings.json");
+                string betaPath = Path.Combine(SettingsFolder(true), "settings.json");
+                string releasePath = Path.Combine(SettingsFolder(false), "settings.json");
                 // On a beta release build, settings in the beta folder win. A JSON null there
                 // still yields beta defaults.
-                if (IsBetaRelease && File.Exists(releasePath))
+                if (IsBetaRelease && File.Exists(betaPath))
                 {
-                    var settings = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(releasePath));
+                    var settings = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(betaPath));
                     if (settings == null) { settings = new LauncherSettings(); settings.BetaMode = true; }
                     return settings;
                 }
-                if (File.Exists(betaPath))
+                if (File.Exists(releasePath))
                 {
-                    var settings = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(betaPath));
+                    var settings = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(releasePath));
                     if (settings != null)
                     {
                         // A file with beta mode on defers to the beta folder's settings, forced to
                         // beta.
-                        if (settings.BetaMode && File.Exists(releasePath))
+                        if (settings.BetaMode && File.Exists(betaPath))
                         {
-                            var other = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(releasePath));
+                            var other = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(betaPath));
                             if (other != null) { other.BetaMode = true; return other; }
                         }
                         return settings;
                     }
                 }
-                if (File.Exists(releasePath))
+                if (File.Exists(betaPath))
                 {
-                    var settings = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(releasePath));
+                    var settings = JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(betaPath));
                     if (settings != null) return settings;
                 }
             }
