@@ -170,12 +170,12 @@ static class AutoUpdate
 
     // When the separate updater is here, and isn't itself waiting to be swapped in, the update is
     // handed over to it.
-    string neo = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UpdaterName);
+    string updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UpdaterName);
     // Handing over to the updater is skipped while a .new copy is still pending, because
     // SwapUpdater has not finished replacing the old one.
-    if (File.Exists(neo) && !File.Exists(neo + ".new"))
+    if (File.Exists(updater) && !File.Exists(updater + ".new"))
     {
-      ProcessStartInfo p = new(neo) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
+      ProcessStartInfo p = new(updater) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
       p.AddArgument("--installed");
       p.AddArgument(Installed.ToString());
       p.AddArgument("--pid");
@@ -226,16 +226,16 @@ static class AutoUpdate
     string unpacked = Path.Combine(tmp, "files");
     Extract(zip, unpacked);
     File.Delete(zip);
-    string neoExe = Path.Combine(unpacked, "TalriVia.exe");
+    string newLauncher = Path.Combine(unpacked, "TalriVia.exe");
     // TalriVia.exe is tried first, then WelmeVo.exe.
-    if (!File.Exists(neoExe)) neoExe = Path.Combine(unpacked, "WelmeVo.exe");
-    if (!File.Exists(neoExe)) throw new InvalidDataException("The update has no launcher.");
+    if (!File.Exists(newLauncher)) newLauncher = Path.Combine(unpacked, "WelmeVo.exe");
+    if (!File.Exists(newLauncher)) throw new InvalidDataException("The update has no launcher.");
 
     string installFile = Path.Combine(tmp, "install.json");
     // The install plan records the install folder, this process id to wait on, and the original
     // arguments to pass on after the restart.
     await FileAsync.WriteAllTextAsync(installFile, JsonSerializer.Serialize(new Install(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory), Process.GetCurrentProcess().Id, args)));
-    ProcessStartInfo start = new(neoExe) { UseShellExecute = false, CreateNoWindow = true };
+    ProcessStartInfo start = new(newLauncher) { UseShellExecute = false, CreateNoWindow = true };
     start.AddArgument("--apply-update");
     start.AddArgument(installFile);
     Process.Start(start);
@@ -320,7 +320,7 @@ static class AutoUpdate
     catch (AbandonedMutexException) { }
 
     string backup = Path.Combine(Path.GetDirectoryName(instructionPath)!, "backup");
-    List<(string Path, string? Set)> done = [];
+    List<(string Path, string? BackupCopy)> done = [];
     try
     {
       // Only files present in the new build are touched. Files in the target that the new build no
@@ -329,25 +329,25 @@ static class AutoUpdate
       {
         string relative = PathEx.GetRelativePath(source, file);
         string old = Path.Combine(target, relative);
-        string? set = null;
+        string? backupCopy = null;
         if (File.Exists(old))
         {
           // Backups go beside install.json in the update's temp folder, mirroring the relative
           // path.
-          set = Path.Combine(backup, relative);
-          Directory.CreateDirectory(Path.GetDirectoryName(set)!);
-          File.Copy(old, set, true);
+          backupCopy = Path.Combine(backup, relative);
+          Directory.CreateDirectory(Path.GetDirectoryName(backupCopy)!);
+          File.Copy(old, backupCopy, true);
         }
         Directory.CreateDirectory(Path.GetDirectoryName(old)!);
         // Written fully first, then swapped into place.
-        string paste = old + ".updating";
+        string staged = old + ".updating";
         // The new file is written fully beside the old one first, so the old file is only ever
         // replaced by a complete copy.
-        File.Copy(file, paste, true);
+        File.Copy(file, staged, true);
         // An entry is recorded before the move deletes the old file, so rollback restores it
         // even when the move fails.
-        try { done.Add((old, set)); FileEx.Move(paste, old, true); }
-        finally { if (File.Exists(paste)) File.Delete(paste); }
+        try { done.Add((old, backupCopy)); FileEx.Move(staged, old, true); }
+        finally { if (File.Exists(staged)) File.Delete(staged); }
       }
     }
     catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -356,9 +356,9 @@ static class AutoUpdate
       Log("Install failed, restoring the old version: " + e.Message);
       // Changes are undone newest first. A file with no backup did not exist before, so it is
       // deleted instead of restored, when its move put it in place.
-      foreach ((string path, string? set) in done.AsEnumerable().Reverse())
+      foreach ((string path, string? backupCopy) in done.AsEnumerable().Reverse())
       {
-        if (set is not null) File.Copy(set, path, true);
+        if (backupCopy is not null) File.Copy(backupCopy, path, true);
         else if (File.Exists(path)) File.Delete(path);
       }
       // ReSharper disable once LocalizableElement
