@@ -114,11 +114,11 @@ namespace RevivalLauncher
 
 		private static void SetActivity(NamedPipeClientStream pipe, Dictionary<string, object>? activity)
 		{
-			int process = Process.GetCurrentProcess().Id;
+			int pid = Process.GetCurrentProcess().Id;
 			Send(pipe, 1, new Dictionary<string, object>
 			{
 				["cmd"] = "SET_ACTIVITY",
-				["args"] = new Dictionary<string, object> { ["pid"] = process, ["activity"] = activity },
+				["args"] = new Dictionary<string, object> { ["pid"] = pid, ["activity"] = activity },
 				["nonce"] = Guid.NewGuid().ToString(),
 			});
 			// The reply isn't needed, but it must be drained or the next write can fail.
