@@ -144,9 +144,8 @@ namespace RevivalLauncher {
             Type shell = Type.GetTypeFromProgID("WScript.Shell");
             // With no WScript.Shell registered, no shortcut is made and no error is raised.
             if (shell == null) return;
-            object link = Activator.CreateInstance(shell);
-            dynamic dynLink = link;
-            dynamic shortcut = dynLink.CreateShortcut(path);
+            dynamic shellObject = Activator.CreateInstance(shell);
+            dynamic shortcut = shellObject.CreateShortcut(path);
             shortcut.TargetPath = target;
             shortcut.WorkingDirectory = workingFolder;
             shortcut.IconLocation = target + ",0";
