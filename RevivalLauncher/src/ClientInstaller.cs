@@ -37,8 +37,8 @@ namespace RevivalLauncher
             {
                 // An override of three characters or fewer is ignored and the default cache under
                 // the local application data folder is used.
-                var made = Environment.GetEnvironmentVariable("WELMEVO_CLIENT_CACHE");
-                return made != null && made.Length > 3 ? Path.GetFullPath(made)
+                var custom = Environment.GetEnvironmentVariable("WELMEVO_CLIENT_CACHE");
+                return custom != null && custom.Length > 3 ? Path.GetFullPath(custom)
                     : Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                         "RobloxRevival"), "client-cache");
             }
@@ -117,22 +117,22 @@ namespace RevivalLauncher
             // it, the path in the first pack is returned anyway, so later File.Exists checks see
             // it as absent. With an empty pack list, unpacked[0] throws
             // ArgumentOutOfRangeException, which isn't among the exceptions EnsureAsync catches.
-            string Unpacked2010(string relative) =>
+            string FromPacks(string relative) =>
                 unpacked.Select(u => Path.Combine(u, relative)).FirstOrDefault(p =>
                     File.Exists(p) || Directory.Exists(p)) ?? Path.Combine(unpacked[0], relative);
             ClientPatcher.Patch(client.Year, new ClientPatchInputs
             {
                 Source = original,
                 Output = fresh,
-                RevivalDll = Unpacked2010("revival.dll"),
-                WebFolder = Unpacked2010("web"),
-                ExtraContent = Unpacked2010("content"),
-                Content2010 = Unpacked2010("content-2010"),
+                RevivalDll = FromPacks("revival.dll"),
+                WebFolder = FromPacks("web"),
+                ExtraContent = FromPacks("content"),
+                Content2010 = FromPacks("content-2010"),
                 Classic2008Content = classicFiles
             }, line => Log(client.Year + ": " + line));
-            var xp = Unpacked2010("revival-xp.dll");
+            var xp = FromPacks("revival-xp.dll");
             if (File.Exists(xp)) File.Copy(xp, Path.Combine(fresh, "revival-xp.dll"), true);
-            var audio = Unpacked2010("telemosh.wav");
+            var audio = FromPacks("telemosh.wav");
             if (File.Exists(audio)) File.Copy(audio, Path.Combine(fresh, "telemosh.wav"), true);
             // The marker is written only inside the new folder, before the swap, so the live
             // folder never holds an id for content it doesn't have.
@@ -140,7 +140,7 @@ namespace RevivalLauncher
                 "{\"id\":\"" + recipe.Id + "\"}");
 
             // Maps that come with the packs, if there are any.
-            var maps = Unpacked2010("maps");
+            var maps = FromPacks("maps");
             // Pack maps are copied into the shared maps folder for this year, outside the client
             // folder, so they outlast client swaps.
             if (Directory.Exists(maps))
@@ -149,10 +149,10 @@ namespace RevivalLauncher
             // The live folder is swapped in three steps: live goes to ".old", ".new" goes to live,
             // and ".old" is deleted. A locked game file makes the first move fail while the live
             // folder is still intact.
-            var display = folder + ".old";
-            if (Directory.Exists(display)) Directory.Delete(display, true);
+            var old = folder + ".old";
+            if (Directory.Exists(old)) Directory.Delete(old, true);
             if (Directory.Exists(folder))
-                try { Directory.Move(folder, display); }
+                try { Directory.Move(folder, old); }
                 catch (IOException e)
                 {
                     throw new InvalidOperationException("Close your " + client.Year +
@@ -161,7 +161,7 @@ namespace RevivalLauncher
             Directory.Move(fresh, folder);
             // The new install is already in place at this point, so failing to remove the old copy
             // is left for the next install's cleanup above.
-            try { Directory.Delete(display, true); }
+            try { Directory.Delete(old, true); }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { /* Next time */ }
             Log(client.Year + ": installed " + recipe.Id);
         }
@@ -401,12 +401,12 @@ namespace RevivalLauncher
             File.Move(partial, file);
 
             // Other versions of this pack (same name up to the last '-', same length) are no longer needed.
-            var version = pack.FileName.Substring(0, pack.FileName.LastIndexOf('-') + 1);
+            var prefix = pack.FileName.Substring(0, pack.FileName.LastIndexOf('-') + 1);
             // The cleanup matches on the part of the name up to and including the last '-', and
             // also on the same total length. For "base-0012.zip", "base-0011.zip" is deleted, but
             // "base-extra-0012.zip" is kept because its length differs. A name without a '-' gives
             // an empty prefix, so every .zip of the same length in the cache is a candidate.
-            foreach (var stale in Directory.GetFiles(folder, version + "*.zip"))
+            foreach (var stale in Directory.GetFiles(folder, prefix + "*.zip"))
                 if (!string.Equals(stale, file, StringComparison.OrdinalIgnoreCase) &&
                     System.IO.Path.GetFileName(stale).Length == pack.FileName.Length)
                     TryDelete(stale);
@@ -431,10 +431,10 @@ namespace RevivalLauncher
             if (Directory.Exists(result)) Directory.Delete(result, true);
             Directory.Move(work, result);
             // Other unpacked versions of the same pack go.
-            var version = name.Substring(0, name.LastIndexOf('-') + 1);
+            var prefix = name.Substring(0, name.LastIndexOf('-') + 1);
             // This is the same rule as for the downloaded packs, applied to the unpacked folders.
             // A folder that can't be deleted is left for a later install to retry.
-            foreach (var stale in Directory.GetDirectories(folder, version + "*"))
+            foreach (var stale in Directory.GetDirectories(folder, prefix + "*"))
                 if (!string.Equals(stale, result, StringComparison.OrdinalIgnoreCase) &&
                     System.IO.Path.GetFileName(stale).Length == name.Length)
                     try { Directory.Delete(stale, true); }
@@ -487,10 +487,10 @@ namespace RevivalLauncher
             if (settings.SiteToken.Length > 0)
                 client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", "Bearer " + settings.SiteToken);
             // A host key from the environment, if one is set; removed again for downloads from other hosts.
-            var host = System.Environment.GetEnvironmentVariable("WELMEVO_HOST_KEY");
+            var hostKey = System.Environment.GetEnvironmentVariable("WELMEVO_HOST_KEY");
             // Keys shorter than 16 characters are not sent.
-            if (host != null && host.Length >= 16)
-                client.DefaultRequestHeaders.TryAddWithoutValidation("X-WelmeVo-Host-Key", host);
+            if (hostKey != null && hostKey.Length >= 16)
+                client.DefaultRequestHeaders.TryAddWithoutValidation("X-WelmeVo-Host-Key", hostKey);
             return client;
         }
 
