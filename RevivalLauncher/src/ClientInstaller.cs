@@ -200,7 +200,7 @@ namespace RevivalLauncher
                     var root = json.RootElement;
                     // Only format 14 is understood. Any other value stops the install with an
                     // update message rather than misreading the fields.
-                    if (root.GetProperty("patchVersion").GetInt32() != 14)
+                    if (root.GetProperty("patchVersion").GetInt32() != ClientPatcher.PatchVersion)
                         throw new InvalidOperationException(TooOld);
                     var packs = new List<Pack>();
                     foreach (var pack in root.GetProperty("packs").EnumerateArray())

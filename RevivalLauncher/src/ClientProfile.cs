@@ -11,6 +11,7 @@ using System.Threading;
 using System.Text;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
+using Revival.Content.Patching;
 
 namespace RevivalLauncher
 {
@@ -65,7 +66,7 @@ namespace RevivalLauncher
 				using var marker = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "revival-patch.json")));
 				// A marker with patchVersion below 14 counts as unpatched. A missing marker, bad
 				// JSON or a missing property is caught below and also counts as unpatched.
-				if (marker.RootElement.GetProperty("patchVersion").GetInt32() < 14) return false;
+				if (marker.RootElement.GetProperty("patchVersion").GetInt32() < ClientPatcher.PatchVersion) return false;
 				// For 2010 and 2011 the marker must also name the exact client build.
 				if (Year == "2010") return File.Exists(Path.Combine(folder, "ReflectionMetadata.xml")) && marker.RootElement.TryGetProperty("clientBuild", out var build) && build.GetString() == "2010L-v0.28.1.0";
 				if (Year == "2011") return marker.RootElement.TryGetProperty("clientBuild", out var build) && build.GetString() == "2011-v0.42.0.238";

@@ -11,7 +11,7 @@ namespace Revival.Content.Patching
     public static class ClientPatcher
     {
         /// <summary>The patch format this launcher writes and reads.</summary>
-        private const int PatchVersion = 14;
+        internal const int PatchVersion = 14;
 
         /// <summary>The years whose marker must name the client build, as IsPatched checks it.</summary>
         private static readonly Dictionary<string, string> Builds = new Dictionary<string, string>
