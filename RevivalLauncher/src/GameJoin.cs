@@ -113,7 +113,7 @@ namespace RevivalLauncher
 		{
 			Process game = client.Launch(settings, settings.BaseUrl, null,
 				map is null ? null : MapLibrary.Prepare(map), ProcessWindowStyle.Normal,
-				new Dictionary<string, string>((IDictionary<string, string>)settings.PlayEnvironment()) { ["WELMEVO_STUDIO"] = "1" },
+				new Dictionary<string, string>(settings.PlayEnvironment()) { ["WELMEVO_STUDIO"] = "1" },
 				settings.LowLatencyInput, true, false, null);
 			return Shown(settings, game, "Building in Studio", (map is null ? "A new place" : MapLibrary.DisplayName(map)) + " (" + YearName(client) + ")");
 		}
