@@ -110,16 +110,16 @@ internal static class OldWindows {
 
     public static void UseCompatibleDll(string clientFolder) {
         if (!IsXP) return;
-        string cached = Path.Combine(clientFolder, "revival-xp.dll");
+        string xpDll = Path.Combine(clientFolder, "revival-xp.dll");
         string wanted = Path.Combine(clientFolder, "revival.dll");
-        if (!File.Exists(cached))
+        if (!File.Exists(xpDll))
             throw new InvalidOperationException(
                 "This client has no Windows XP version. Please update TalriVia.");
         // The lock only serialises swaps inside this launcher; other running clients holding
         // revival.dll make the write fail, which turns into the message below.
         lock (swapping) {
             // Only copy when the two differ.
-            byte[] wantedBytes = File.ReadAllBytes(cached);
+            byte[] wantedBytes = File.ReadAllBytes(xpDll);
             // Skipping an identical copy avoids a write that would fail while another client has
             // the DLL loaded.
             if (File.Exists(wanted) && File.ReadAllBytes(wanted).SequenceEqual(wantedBytes)) return;
@@ -261,10 +261,10 @@ public static partial class PlaceRenderer {
                     ["LEGACYBLOX_PREVIEW"] = "1"
                 }, false, true, true, null);
             try {
-                using CancellationTokenSource give_up = CancelSource.After(TimeSpan.FromSeconds(75));
+                using CancellationTokenSource giveUp = CancelSource.After(TimeSpan.FromSeconds(75));
                 // Poll every 200 ms for up to 75 seconds. The loop ends on success, on client
                 // exit, or at the deadline.
-                while (!give_up.IsCancellationRequested) {
+                while (!giveUp.IsCancellationRequested) {
                     if (File.Exists(scene)) {
                         // Opening a PNG that is still being written throws one of the caught
                         // exceptions, so the loop retries on the next poll instead of failing.
@@ -273,10 +273,10 @@ public static partial class PlaceRenderer {
                             // Always scaled to 320 by 200, whatever the capture's size or aspect
                             // ratio, so a 1024 by 768 capture gets stretched.
                             using var snapshot = new Bitmap(320, 200, PixelFormat.Format32bppArgb);
-                            using (Graphics cells = Graphics.FromImage(snapshot)) {
-                                cells.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                                cells.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                                cells.DrawImage(raw, 0, 0, 320, 200);
+                            using (Graphics graphics = Graphics.FromImage(snapshot)) {
+                                graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                                graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                                graphics.DrawImage(raw, 0, 0, 320, 200);
                             }
                             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output)));
                             snapshot.Save(output, ImageFormat.Png);
