@@ -30,10 +30,10 @@ namespace RevivalLauncher {
             Dictionary<string, string> serverEnv = new Dictionary<string, string>(env) {
                 ["WELMEVO_FPS"] = (serverFps ?? fps).ToString()
             };
-            string host = LuaScript.Render("2008", "host", new Dictionary<string, string> {
+            string hostScript = LuaScript.Render("2008", "host", new Dictionary<string, string> {
                 ["PORT"] = port.ToString(), ["MAXPLAYERS"] = "4", ["BASEPLATE"] = "true"
             });
-            using (Process server = profile.Launch(launcherSettings, "http://localhost:53600", host,
+            using (Process server = profile.Launch(launcherSettings, "http://localhost:53600", hostScript,
                 MapLibrary.Prepare(Path.GetFullPath("maps/2008/2008M - Crossroads.rbxl.bz2")),
                 ProcessWindowStyle.Hidden, serverEnv, false, true, true, null)) {
                 Process client = null;
@@ -41,20 +41,20 @@ namespace RevivalLauncher {
                     // Fixed 4-second head start so the server is listening before the client
                     // joins.
                     await TaskEx.Delay(4000);
-                    string join = LuaScript.Render("2008", "join", new Dictionary<string, string> {
+                    string joinScript = LuaScript.Render("2008", "join", new Dictionary<string, string> {
                         ["IP"] = "127.0.0.1", ["PORT"] = port.ToString(), ["USERID"] = "987654",
                         ["USERNAME"] = "RespawnCheck", ["APPEARANCE"] = launcherSettings.Appearance.ToLua()
                     });
                     // report() fetches a URL on the local launcher endpoint, which writes msg to
                     // the log; pcall keeps a failed request from aborting the script.
-                    join = "local function report(s) pcall(function() loadfile('http://localhost:53600/launcher/log?msg='..s)() end) end " + join;
+                    joinScript = "local function report(s) pcall(function() loadfile('http://localhost:53600/launcher/log?msg='..s)() end) end " + joinScript;
                     // Non-alphanumeric characters in error text become '_' so they survive as a
                     // URL query value.
-                    join += " delay(0,function() local p=game.Players.LocalPlayer local attempts=0 while p.Character==nil and attempts<40 do attempts=attempts+1 wait(0.5) end wait(1) local first=p.Character report('RESPAWN_FIRST_'..tostring(first~=nil)) if first then report('RESPAWN_ANCHORED_'..tostring(first.Torso.Anchored)) local chatted=pcall(function() game.Players:Chat('!reset') end) report('RESPAWN_CHAT_'..tostring(chatted)) end wait(10) local c=p.Character report('RESPAWN_NEW_'..tostring(c~=nil and c~=first)) if c then report('RESPAWN_ANCHORED_AFTER_'..tostring(c.Torso.Anchored)) report('RESPAWN_HEALTH_'..tostring(c.Humanoid.Health)) local at=c.Torso.Position local ok,err=pcall(function() c.Humanoid:MoveTo(at+Vector3.new(24,0,0),game.Workspace.Baseplate) end) report('RESPAWN_MOVE_'..tostring(ok)) if not ok then report('RESPAWN_MOVE_ERROR_'..string.gsub(tostring(err),'[^a-zA-Z0-9_]','_')) end wait(3) local ok2,err2=pcall(function() local d=c.Torso.Position-at report('RESPAWN_DISTANCE_'..tostring(math.sqrt(d.x*d.x+d.y*d.y+d.z*d.z))) end) if not ok2 then report('RESPAWN_ERROR_'..string.gsub(tostring(err2),'[^a-zA-Z0-9_]','_')) end end end)";
+                    joinScript += " delay(0,function() local p=game.Players.LocalPlayer local attempts=0 while p.Character==nil and attempts<40 do attempts=attempts+1 wait(0.5) end wait(1) local first=p.Character report('RESPAWN_FIRST_'..tostring(first~=nil)) if first then report('RESPAWN_ANCHORED_'..tostring(first.Torso.Anchored)) local chatted=pcall(function() game.Players:Chat('!reset') end) report('RESPAWN_CHAT_'..tostring(chatted)) end wait(10) local c=p.Character report('RESPAWN_NEW_'..tostring(c~=nil and c~=first)) if c then report('RESPAWN_ANCHORED_AFTER_'..tostring(c.Torso.Anchored)) report('RESPAWN_HEALTH_'..tostring(c.Humanoid.Health)) local at=c.Torso.Position local ok,err=pcall(function() c.Humanoid:MoveTo(at+Vector3.new(24,0,0),game.Workspace.Baseplate) end) report('RESPAWN_MOVE_'..tostring(ok)) if not ok then report('RESPAWN_MOVE_ERROR_'..string.gsub(tostring(err),'[^a-zA-Z0-9_]','_')) end wait(3) local ok2,err2=pcall(function() local d=c.Torso.Position-at report('RESPAWN_DISTANCE_'..tostring(math.sqrt(d.x*d.x+d.y*d.y+d.z*d.z))) end) if not ok2 then report('RESPAWN_ERROR_'..string.gsub(tostring(err2),'[^a-zA-Z0-9_]','_')) end end end)";
                     // Every RESPAWN_ marker in the script gets the per-run tag, so the checks
                     // below match only this run.
-                    join = join.Replace("RESPAWN_", tag);
-                    client = profile.Launch(launcherSettings, "http://localhost:53600", join,
+                    joinScript = joinScript.Replace("RESPAWN_", tag);
+                    client = profile.Launch(launcherSettings, "http://localhost:53600", joinScript,
                         null, ProcessWindowStyle.Hidden, env, false, true, true, null);
                     Console.WriteLine($"Respawn check {fps} FPS: server={server.Id}, client={client.Id}");
                     // 45 seconds covers the script's waits: up to 20 s for the first character,
