@@ -371,7 +371,7 @@ namespace RevivalLauncher
                     }
                     return;
                 }
-                await TaskEx.Delay(2000);
+                await Task.Delay(2000);
             }
         }
     }

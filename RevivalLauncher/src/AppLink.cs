@@ -72,7 +72,7 @@ namespace RevivalLauncher
                     // poll that throws SiteException is skipped and retried on the next tick.
                     while (!form.IsDisposed && form.Visible && DateTime.UtcNow < deadline)
                     {
-                        await TaskEx.Delay(2000);
+                        await Task.Delay(2000);
                         // The dialog can be closed during the two-second wait, so this check runs
                         // again before any control is touched.
                         if (form.IsDisposed || !form.Visible) return;

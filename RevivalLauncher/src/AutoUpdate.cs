@@ -98,7 +98,7 @@ static class AutoUpdate
     f.Shown += async (_, _) =>
     {
       refresh.Start();
-      try { started = await TaskEx.Run(() => DownloadAndStart(args, text => status = text)); }
+      try { started = await Task.Run(() => DownloadAndStart(args, text => status = text)); }
       catch (Exception e) { Log("Update failed: " + e.GetType().Name + ": " + e.Message); }
       finally { refresh.Stop(); f.Close(); }
     };

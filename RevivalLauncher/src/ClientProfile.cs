@@ -204,7 +204,7 @@ namespace RevivalLauncher
 						placeListener.Prefixes.Add($"http://127.0.0.1:{port}/");
 						placeListener.Start();
 						placeUrl = $"http://127.0.0.1:{port}/place.rbxl";
-						_ = TaskEx.Run(async () =>
+						_ = Task.Run(async () =>
 						{
 							try
 							{
@@ -290,7 +290,7 @@ namespace RevivalLauncher
 						if (environment == null || !environment.ContainsKey("LEGACYBLOX_HIDDEN"))
 						{
 							DebugLogs.Watch(settings, process, Year);
-							_ = TaskEx.Run(() =>
+							_ = Task.Run(() =>
 							{
 								try { Watch2007(createdGame, processId, process); }
 								catch (Exception exception) { DebugLogs.Note(processId, "2007 notes stopped: " + exception.Message); }

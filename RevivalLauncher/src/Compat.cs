@@ -16,19 +16,6 @@ using System.Threading.Tasks;
 
 internal static class TaskEx
 {
-    public static Task Run(Action action) => Task.Run(action);
-    public static Task<T> Run<T>(Func<T> function) => Task.Run(function);
-    public static Task Run(Func<Task> function) => Task.Run(function);
-    public static Task<T> Run<T>(Func<Task<T>> function) => Task.Run(function);
-    public static Task Delay(int milliseconds) => Task.Delay(milliseconds);
-    public static Task Delay(int milliseconds, CancellationToken cancel) => Task.Delay(milliseconds, cancel);
-    public static Task Delay(TimeSpan delay) => Task.Delay(delay);
-    public static Task Delay(TimeSpan delay, CancellationToken cancel) => Task.Delay(delay, cancel);
-    public static Task<T> FromResult<T>(T value) => Task.FromResult(value);
-    public static Task CompletedTask => Task.CompletedTask;
-    public static Task WhenAll(params Task[] tasks) => Task.WhenAll(tasks);
-    public static Task<Task> WhenAny(params Task[] tasks) => Task.WhenAny(tasks);
-
     /// <summary>Throws TimeoutException when the task hasn't finished in time.</summary>
     public static async Task<T> WaitAsync<T>(this Task<T> task, TimeSpan timeout)
     {

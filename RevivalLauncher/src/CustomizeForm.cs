@@ -232,7 +232,7 @@ namespace RevivalLauncher
                     // e.g. written 200 ms ago leaves 550 ms to wait.
                     var remaining = lastLookWrite.AddMilliseconds(750) - DateTime.UtcNow;
                     if (remaining > TimeSpan.Zero)
-                        await TaskEx.Delay(remaining);
+                        await Task.Delay(remaining);
                     // Then a fresh frame is awaited for at most two seconds, so a stalled preview
                     // cannot hold the window open.
                     await preview.WaitForFrameAsync(TimeSpan.FromSeconds(2));

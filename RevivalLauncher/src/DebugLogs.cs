@@ -44,7 +44,7 @@ namespace RevivalLauncher
                 int id = game.Id;
                 // Exited is raised on a thread-pool thread. The upload is started without being
                 // awaited, so its failures are swallowed inside SendAsync.
-                game.Exited += (_, _) => { TaskEx.Run(() => SendAsync(settings, id, year)); };
+                game.Exited += (_, _) => { Task.Run(() => SendAsync(settings, id, year)); };
             } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) {
             }
         }
@@ -64,7 +64,7 @@ namespace RevivalLauncher
         public static void SendLeftovers(LauncherSettings settings)
         {
             if (!settings.IsBeta || settings.SiteToken.Length == 0 || !Directory.Exists(SessionFolder)) return;
-            TaskEx.Run(async () => {
+            Task.Run(async () => {
                 // The uploads run one after another so that leftovers never run in parallel with
                 // each other.
                 foreach (string record in Directory.GetFiles(SessionFolder, "send-*.txt")) {

@@ -23,7 +23,7 @@ sealed class GamePresence : IAsyncDisposable
     {
         this.token = token ?? "";
         url = new Uri(site ?? SiteClient.Base(settings), "api/presence/game");
-        loop = TaskEx.Run(async () =>
+        loop = Task.Run(async () =>
         {
             // An empty or null token never enters the loop, so no beat is ever sent.
             while (!stop.IsCancellationRequested && this.token.Length > 0)
@@ -32,7 +32,7 @@ sealed class GamePresence : IAsyncDisposable
                 try
                 {
                     // Cancelling the wait ends the loop at once instead of after up to 15 seconds.
-                    await TaskEx.Delay(15_000, stop.Token);
+                    await Task.Delay(15_000, stop.Token);
                 }
                 catch (OperationCanceledException) { break; }
             }

@@ -287,7 +287,7 @@ public sealed class GamesView : UserControl
                 }
 
                 Say($"Starting a server for {game.Name}... ({(int)(DateTime.UtcNow - started).TotalSeconds} s)");
-                await TaskEx.Delay(2000);
+                await Task.Delay(2000);
             }
 
             StartTicket(ticket, settings);

@@ -288,7 +288,7 @@ public static partial class PlaceRenderer {
                     // The exit check runs after the file check, so a client that writes the
                     // capture and then quits still counts as a success on this pass.
                     if (game.HasExited) return false;
-                    await TaskEx.Delay(200);
+                    await Task.Delay(200);
                 }
                 return false;
             } finally {

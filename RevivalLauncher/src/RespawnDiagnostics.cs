@@ -40,7 +40,7 @@ namespace RevivalLauncher {
                 try {
                     // Fixed 4-second head start so the server is listening before the client
                     // joins.
-                    await TaskEx.Delay(4000);
+                    await Task.Delay(4000);
                     string joinScript = LuaScript.Render("2008", "join", new Dictionary<string, string> {
                         ["IP"] = "127.0.0.1", ["PORT"] = port.ToString(), ["USERID"] = "987654",
                         ["USERNAME"] = "RespawnCheck", ["APPEARANCE"] = launcherSettings.Appearance.ToLua()
@@ -59,7 +59,7 @@ namespace RevivalLauncher {
                     Console.WriteLine($"Respawn check {fps} FPS: server={server.Id}, client={client.Id}");
                     // 45 seconds covers the script's waits: up to 20 s for the first character,
                     // then 1 + 10 + 3 s, plus slack.
-                    await TaskEx.Delay(45000);
+                    await Task.Delay(45000);
                     string[] lines = File.ReadLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RobloxRevival", "revival.log"))
                         .Where(l => l.Contains(tag)).ToArray();
                     foreach (string line in lines) Console.WriteLine(line);

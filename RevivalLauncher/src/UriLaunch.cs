@@ -206,7 +206,7 @@ namespace RevivalLauncher
                     status.Text = await work(delegate (string text) { form.BeginInvoke(new Func<string>(() => status.Text = text)); },
                                              delegate { form.Hide(); });
                     // Leaves the final message on screen for 2.5 seconds before the window closes.
-                    await TaskEx.Delay(2500);
+                    await Task.Delay(2500);
                     form.Close();
                 }
                 catch (Exception ex)
@@ -307,7 +307,7 @@ namespace RevivalLauncher
                             // running.
                             hide();
                             Task exited = game.WaitForExitAsync();
-                            Task died = await TaskEx.WhenAny(exited, relay.Completion);
+                            Task died = await Task.WhenAny(exited, relay.Completion);
                             // The relay ending counts as a failure only while the game is still
                             // running. If both finish together, the session ends normally.
                             if (died == relay.Completion && !game.HasExited)
@@ -354,7 +354,7 @@ namespace RevivalLauncher
         {
             // The wait is capped at 7000 ms. A client that exits within that time counts as a
             // failed start.
-            await TaskEx.WhenAny(game.WaitForExitAsync(), TaskEx.Delay(7000));
+            await Task.WhenAny(game.WaitForExitAsync(), Task.Delay(7000));
             if (game.HasExited)
                 throw new InvalidOperationException("The game closed while starting. Its diagnostic log was saved in RobloxRevival/logs. Try Play again.");
         }

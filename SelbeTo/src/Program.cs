@@ -206,7 +206,7 @@ namespace SelbeTo
                     try
                     {
                         using var old = Process.GetProcessById(pid);
-                        await TaskEx.Run(() => old.WaitForExit(30000));
+                        await Task.Run(() => old.WaitForExit(30000));
                     }
                     catch (ArgumentException) { }
                 }
@@ -222,13 +222,13 @@ namespace SelbeTo
                         throw new IOException("TalriVia or one of its games is still open (" +
                             string.Join(", ", busy.Distinct()) + "). Close it and press Try again.");
                     Show("Waiting for TalriVia and its games to close...", 88);
-                    await TaskEx.Delay(1000, stop.Token);
+                    await Task.Delay(1000, stop.Token);
                 }
 
                 // Cancel is turned off once files start being replaced, so closing the window
                 // can't cut the install short.
                 cancel.Enabled = false;
-                await TaskEx.Run(() => Updater.Install(staged, target, release.Version, progress));
+                await Task.Run(() => Updater.Install(staged, target, release.Version, progress));
                 Updater.Log("Installed " + release.Version);
                 Finish($"TalriVia {release.Version} is installed!");
             }
@@ -278,7 +278,7 @@ namespace SelbeTo
             Show(text, 100);
             done = true;
             Program.StartWelmeVo(target, args);
-            await TaskEx.Delay(1200);
+            await Task.Delay(1200);
             Close();
         }
     }

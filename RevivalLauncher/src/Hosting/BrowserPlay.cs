@@ -64,7 +64,7 @@ internal sealed partial class BrowserPlay : IDisposable
         guestSlots = new SemaphoreSlim(o.MaxGuests, Math.Max(o.MaxGuests, 1));
         listener = new TcpListener(IPAddress.Loopback, o.Port);
         listener.Start();
-        _ = TaskEx.Run(AcceptLoop);
+        _ = Task.Run(AcceptLoop);
         o.Log($"Browser play: up to {o.MaxPlayers} players and {o.MaxGuests} guests, website connection on 127.0.0.1:{o.Port}.");
     }
 
@@ -74,7 +74,7 @@ internal sealed partial class BrowserPlay : IDisposable
             try
             {
                 var connection = await listener.AcceptTcpClientAsync(stop.Token);
-                _ = TaskEx.Run(() => Session(connection));
+                _ = Task.Run(() => Session(connection));
             }
             catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException or SocketException) { break; }
     }
@@ -133,7 +133,7 @@ internal sealed partial class BrowserPlay : IDisposable
             var video = new BoundedQueue<(byte Type, byte[] Bytes)>(8);
             // For JPEG nothing encodes in the background, so this task only ends when the session
             // is cancelled and never wins the race below.
-            var encoding = TaskEx.Delay(-1, cancel.Token);
+            var encoding = Task.Delay(-1, cancel.Token);
 
             Func<byte[], Task> feed;
             if (hello.Codec == "h264")
@@ -141,7 +141,7 @@ internal sealed partial class BrowserPlay : IDisposable
                 encoder = StartEncoder(hello);
                 var stdin = encoder.StandardInput.BaseStream;
                 feed = raw => stdin.WriteAsync(raw, cancel.Token);
-                encoding = TaskEx.Run(() => SplitAccessUnits(encoder!.StandardOutput.BaseStream, video, link, cancel.Token));
+                encoding = Task.Run(() => SplitAccessUnits(encoder!.StandardOutput.BaseStream, video, link, cancel.Token));
             }
             else
             {
@@ -157,7 +157,7 @@ internal sealed partial class BrowserPlay : IDisposable
                 };
             }
 
-            var sending = TaskEx.Run(async () =>
+            var sending = Task.Run(async () =>
             {
                 for (;;)
                 {
@@ -166,7 +166,7 @@ internal sealed partial class BrowserPlay : IDisposable
                     Interlocked.Add(ref link.Pending, -bytes.Length);
                 }
             });
-            var receiving = TaskEx.Run(async () =>
+            var receiving = Task.Run(async () =>
             {
                 // Any other telegram type, or a lost connection, ends this loop and with it the
                 // session.
@@ -176,7 +176,7 @@ internal sealed partial class BrowserPlay : IDisposable
                     ApplyInput(input, payload, hello.Guest);
                 }
             });
-            var pumping = TaskEx.Run(() => PumpFrames(frames, hello, feed, link, game, cancel.Token));
+            var pumping = Task.Run(() => PumpFrames(frames, hello, feed, link, game, cancel.Token));
             if (hello.Sound && (audio = await ProcessAudio.StartAsync(game.Id)) is not null)
             {
                 soundEncoder = StartSoundEncoder();
@@ -189,23 +189,23 @@ internal sealed partial class BrowserPlay : IDisposable
                     catch (Exception e) when (e is IOException or ObjectDisposedException) { }
                 };
                 await link.SendJsonAsync(85, new { rate = ProcessAudio.Rate, channels = ProcessAudio.Channels }, cancel.Token);
-                _ = TaskEx.Run(() => SendOpus(soundEncoder!.StandardOutput.BaseStream, link, cancel.Token));
+                _ = Task.Run(() => SendOpus(soundEncoder!.StandardOutput.BaseStream, link, cancel.Token));
             }
             else if (hello.Sound) options.Log("Browser play: this Windows can't record a game's sound; playing without it.");
 
             await link.SendJsonAsync(83, new { state = "playing" }, cancel.Token);
             options.Log($"Browser play: {hello.UserName} is playing.");
-            var idle = TaskEx.Run(async () =>
+            var idle = Task.Run(async () =>
             {
                 // Idle time is checked every 15 seconds, so the kick lands between 10 and about
                 // 10¼ minutes after the last input.
                 while (DateTime.UtcNow - lastInput < IdleKick)
-                    await TaskEx.Delay(TimeSpan.FromSeconds(15), cancel.Token);
+                    await Task.Delay(TimeSpan.FromSeconds(15), cancel.Token);
             });
 
             // Whichever task ends first ends the session; the others are stopped by the cancel in
             // finally.
-            var first = await TaskEx.WhenAny(receiving, pumping, sending, encoding, idle, game.WaitForExitAsync(cancel.Token));
+            var first = await Task.WhenAny(receiving, pumping, sending, encoding, idle, game.WaitForExitAsync(cancel.Token));
             // An empty reason means the viewer went away, so no "ended" message is sent.
             var reason = first == idle ? "You were away for a while, so the game was closed." : game.HasExited ? "The game closed." : "";
             if (reason.Length > 0) await Try(() => link.SendJsonAsync(83, new { state = "ended", reason }, cancel.Token));
@@ -263,7 +263,7 @@ internal sealed partial class BrowserPlay : IDisposable
             try { return MemoryMappedFile.OpenExisting(name, MemoryMappedFileRights.ReadWrite); }
             catch (FileNotFoundException) { }
             if (game.HasExited) throw new InvalidOperationException("The game closed while starting.");
-            await TaskEx.Delay(100, cancel);
+            await Task.Delay(100, cancel);
         }
         throw new InvalidOperationException("The game didn't start.");
     }
@@ -408,7 +408,7 @@ internal sealed partial class BrowserPlay : IDisposable
         var raw = new byte[size];
         while (!cancel.IsCancellationRequested && !game.HasExited)
         {
-            await TaskEx.Delay(2, cancel);
+            await Task.Delay(2, cancel);
             var frame = frames.ReadInt32(16);
             // Frame header: width at byte 4, height at byte 8, frame counter at byte 16, pixels
             // from byte 32. A frame of the wrong size, for example one made before a resize, is

@@ -41,7 +41,7 @@ namespace RevivalLauncher.Hosting
             public bool Running => Process is { HasExited: false };
             internal int Port { get; }
             internal Process? Process { get; set; }
-            internal Task<bool> Ready { get; set; } = TaskEx.FromResult(false);
+            internal Task<bool> Ready { get; set; } = Task.FromResult(false);
             // When the job last had a player, or finished starting.
             internal DateTime LastUsed { get; set; } = DateTime.UtcNow;
             // Lua from Execute, handed to the job when its host script polls SERVICEURL.
@@ -161,7 +161,7 @@ namespace RevivalLauncher.Hosting
             lock (places)
                 return index < 0 ? Start(banPlace).Ready
                      : index < places.Count ? Start(places[index]).Ready
-                     : TaskEx.FromResult(false);
+                     : Task.FromResult(false);
         }
 
         Job Start(Place place)
@@ -172,7 +172,7 @@ namespace RevivalLauncher.Hosting
                 if (place.Job != null && (!place.Job.Ready.IsCompleted || place.Job.Running)) return place.Job;
                 Job job = new Job((++jobCount).ToString(), place.Name, place == banPlace, GameJoin.FreeUdpPort());
                 place.Job = job;
-                job.Ready = TaskEx.Run(() => StartAsync(job, place.Map));
+                job.Ready = Task.Run(() => StartAsync(job, place.Map));
                 return job;
             }
         }
@@ -205,7 +205,7 @@ namespace RevivalLauncher.Hosting
             }
             // A job that was still starting when the service stopped isn't left behind.
             if (stopped) Close(job);
-            for (int i = 0; i < 120 && job.Running && !GameJoin.UdpPortInUse(job.Port); i++) await TaskEx.Delay(250);
+            for (int i = 0; i < 120 && job.Running && !GameJoin.UdpPortInUse(job.Port); i++) await Task.Delay(250);
             if (!job.Running)
             {
                 Log?.Invoke($"{job.Name} closed while starting");

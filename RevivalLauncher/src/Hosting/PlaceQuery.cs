@@ -38,7 +38,7 @@ namespace RevivalLauncher.Hosting
         // answers OK, else 0. A host that asks for another client throws
         // WrongClientException.
         public static int Register(string host, int port, int place, long userId, string client = "2008") =>
-            TaskEx.Run(() => RegisterAsync(host, port, place, userId, client)).GetAwaiter().GetResult();
+            Task.Run(() => RegisterAsync(host, port, place, userId, client)).GetAwaiter().GetResult();
 
         /// <summary>
         /// A proof that doesn't match the pattern is dropped, and the join goes out without it. The

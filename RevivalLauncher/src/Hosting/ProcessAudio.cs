@@ -50,7 +50,7 @@ namespace RevivalLauncher.Hosting
                 var completion = new Completion();
                 ActivateAudioInterfaceAsync(
                     "VAD\\Process_Loopback", typeof(IAudioClient).GUID, blob, completion, out _);
-                IAudioClient client = await TaskEx.WaitAsync(completion.Task, TimeSpan.FromSeconds(10));
+                IAudioClient client = await completion.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
                 // The constructor initializes the client, which must happen before Start. The
                 // thread starts last, once the stream runs.

@@ -70,7 +70,7 @@ namespace RevivalLauncher.Hosting
                      bool loopbackOnly = false)
         {
             this.otherYears = otherYears ?? new Dictionary<string, int>();
-            this.prepare = prepare ?? (_ => TaskEx.FromResult(true));
+            this.prepare = prepare ?? (_ => Task.FromResult(true));
             this.serverClient = serverClient;
             this.places = places; this.banPort = banPort; this.isBanned = isBanned;
             this.log = log;
@@ -80,7 +80,7 @@ namespace RevivalLauncher.Hosting
             IgnoreConnectionResets(pub.Client);
 
             new Thread(ReceiveLoop) { IsBackground = true, Name = "Relay " + publicPort }.Start();
-            TaskEx.Run(CleanupLoop);
+            Task.Run(CleanupLoop);
         }
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace RevivalLauncher.Hosting
                     // A port of 0 or less means the ban server is not up. Until prepare starts it
                     // and a port appears, traffic keeps going to the old job port.
                     if(bp > 0) session.Retarget(bp);
-                    else TaskEx.Run(async () =>
+                    else Task.Run(async () =>
                     {
                         // -1 is the value prepare receives for the ban server, as in
                         // HandleControl.
@@ -374,7 +374,7 @@ namespace RevivalLauncher.Hosting
             {
                 while(!stop.IsCancellationRequested)
                 {
-                    await TaskEx.Delay(TimeSpan.FromSeconds(10), stop.Token);
+                    await Task.Delay(TimeSpan.FromSeconds(10), stop.Token);
                     foreach(var entry in sessions)
                     {
                         if(DateTime.UtcNow - entry.Value.LastSeen <= IdleTimeout)

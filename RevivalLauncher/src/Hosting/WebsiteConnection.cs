@@ -22,7 +22,7 @@ internal sealed class WebsiteConnection : IAsyncDisposable
         new(new IPEndPoint(IPAddress.Loopback, 0));
 
     private readonly CancellationTokenSource stop = new();
-    public Task Completion { get; private set; } = TaskEx.CompletedTask;
+    public Task Completion { get; private set; } = Task.CompletedTask;
 
     private WebsiteConnection()
     {
@@ -44,7 +44,7 @@ internal sealed class WebsiteConnection : IAsyncDisposable
             Task open = connection.web.Open(site, token);
             // Whichever ends first, awaiting the open reports its outcome: a failed open throws
             // into the catch below.
-            await TaskEx.WhenAny(connection.Completion, open);
+            await Task.WhenAny(connection.Completion, open);
             await open;
             return connection;
         }
@@ -66,7 +66,7 @@ internal sealed class WebsiteConnection : IAsyncDisposable
     private async Task Pump()
     {
         Task upload = Upload(), download = Download();
-        await TaskEx.WhenAny(upload, download);
+        await Task.WhenAny(upload, download);
 
         // Whichever direction ends first stops the other. Aborting unblocks a pending web socket
         // receive.
@@ -74,7 +74,7 @@ internal sealed class WebsiteConnection : IAsyncDisposable
         web.Abort();
         try
         {
-            await TaskEx.WhenAll(upload, download);
+            await Task.WhenAll(upload, download);
         }
         catch (Exception failure) when (failure is OperationCanceledException or ObjectDisposedException or System.Net.Sockets.SocketException or System.IO.IOException)
         {
