@@ -155,7 +155,7 @@ static class AutoUpdate
     {
       // The timeout covers only the manifest request. A slow or failed check returns false and the
       // launcher starts normally.
-      using (CancellationTokenSource slow = CancelSource.After(TimeSpan.FromSeconds(6)))
+      using (CancellationTokenSource slow = new CancellationTokenSource(TimeSpan.FromSeconds(6)))
         info = await client.GetFromJsonAsync<Manifest>(Origin + "/api/launcher/update" + (Beta ? "?channel=beta" : ""), slow.Token);
     }
     catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException) { return false; }

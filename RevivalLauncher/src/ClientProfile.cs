@@ -212,7 +212,7 @@ namespace RevivalLauncher
 								// The place server stays up for at most 90 seconds after the
 								// launch. It answers every request in that window, and the finally
 								// block always stops the listener.
-								using var cancellation = CancelSource.After(TimeSpan.FromSeconds(90));
+								using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(90));
 								while (!cancellation.IsCancellationRequested)
 								{
 									var context = await placeListener.GetContextAsync().WaitAsync(cancellation.Token);

@@ -35,12 +35,6 @@ internal static class TaskEx
     }
 }
 
-internal static class CancelSource
-{
-    public static CancellationTokenSource After(TimeSpan delay) => new CancellationTokenSource(delay);
-    public static CancellationTokenSource After(int milliseconds) => new CancellationTokenSource(milliseconds);
-}
-
 internal static class FileAsync
 {
     public static Task WriteAllTextAsync(string path, string text) => WriteAllBytesAsync(path, new UTF8Encoding(false).GetBytes(text));
@@ -106,33 +100,6 @@ internal static class RandomEx
     public static readonly Random Shared = new Random();
 }
 
-internal static class CollectionShims
-{
-    public static HashSet<T> ToHashSet<T>(IEnumerable<T> items, IEqualityComparer<T>? comparer) => new HashSet<T>(items, comparer);
-}
-
-internal static class NetShims
-{
-    public static bool IsMappedIPv4(IPAddress address) => address.IsIPv4MappedToIPv6;
-    public static IPAddress ToIPv4(IPAddress address) => address.MapToIPv4();
-}
-
-internal static class DnsEx
-{
-    public static Task<IPAddress[]> GetHostAddressesAsync(string host) => Dns.GetHostAddressesAsync(host);
-}
-
-internal static class LittleEndian
-{
-    public static void WriteInt32(byte[] buffer, int offset, int value)
-    {
-        for (var i = 0; i < 4; i++) buffer[offset + i] = (byte)(value >> (8 * i));
-    }
-
-    public static int ReadInt32(byte[] buffer, int offset) =>
-        buffer[offset] | buffer[offset + 1] << 8 | buffer[offset + 2] << 16 | buffer[offset + 3] << 24;
-}
-
 internal static class ProcessExtensions
 {
     /// <summary>
@@ -166,11 +133,6 @@ internal static class ProcessExtensions
         cancel.Register(() => exited.TrySetCanceled(cancel));
         return exited.Task;
     }
-}
-
-internal static class Proc
-{
-    public static Task WaitForExitAsync(Process process, CancellationToken cancel) => process.WaitForExitAsync(cancel);
 }
 
 internal static class StreamShims

@@ -68,7 +68,7 @@ static class JoinDiagnostics
 		{
 			// After 22 seconds the client is killed and awaited again, because ExitCode can only
 			// be read once the process has exited.
-			await proc.WaitForExitAsync(CancelSource.After(TimeSpan.FromSeconds(22)).Token);
+			await proc.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(22)).Token);
 		}
 		catch (OperationCanceledException)
 		{

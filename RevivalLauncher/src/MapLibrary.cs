@@ -261,7 +261,7 @@ public static partial class PlaceRenderer {
                     ["LEGACYBLOX_PREVIEW"] = "1"
                 }, false, true, true, null);
             try {
-                using CancellationTokenSource giveUp = CancelSource.After(TimeSpan.FromSeconds(75));
+                using CancellationTokenSource giveUp = new CancellationTokenSource(TimeSpan.FromSeconds(75));
                 // Poll every 200 ms for up to 75 seconds. The loop ends on success, on client
                 // exit, or at the deadline.
                 while (!giveUp.IsCancellationRequested) {

@@ -16,7 +16,7 @@ internal static class PublishedPlaces
     {
         var places = await http.GetFromJsonAsync<Place[]>(site + "/api/host/places?client=" + Uri.EscapeDataString(client));
         if (places == null) return;
-        var seen = CollectionShims.ToHashSet(places.Select(p => "Published - " + p.Id), null)!;
+        var seen = places.Select(p => "Published - " + p.Id).ToHashSet();
         var missing = new HashSet<string>(seen);
         lock (previous)
         {

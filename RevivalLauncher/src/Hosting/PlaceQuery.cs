@@ -80,7 +80,7 @@ namespace RevivalLauncher.Hosting
         {
             try
             {
-                using (CancellationTokenSource cts = CancelSource.After(timeout))
+                using (CancellationTokenSource cts = new CancellationTokenSource(timeout))
                     while (true)
                     {
                         UdpReceiveResult packet = await socket.ReceiveAsync(cts.Token).ConfigureAwait(false);
@@ -101,7 +101,7 @@ namespace RevivalLauncher.Hosting
             {
                 // Only an IPv4 address fits the socket. With none, the query answers null.
                 if (!IPAddress.TryParse(host, out address))
-                    address = (await DnsEx.GetHostAddressesAsync(host))
+                    address = (await Dns.GetHostAddressesAsync(host))
                         .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
             }
             catch (SocketException) { return null; }
@@ -118,7 +118,7 @@ namespace RevivalLauncher.Hosting
                 catch (SocketException) { return null; }
 
                 // Each try waits 600 ms, so silence costs about 1.8 s before null.
-                using (CancellationTokenSource cts = CancelSource.After(TimeSpan.FromMilliseconds(600)))
+                using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(600)))
                 {
                     try
                     {

@@ -126,7 +126,7 @@ namespace RevivalLauncher.Hosting
                     IPAddress address = s.Client.Address;
                     // An IPv4-mapped address is converted so the loopback and interface
                     // comparisons match.
-                    if(NetShims.IsMappedIPv4(address)) address = NetShims.ToIPv4(address);
+                    if(address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
                     if(IPAddress.IsLoopback(address)) return true;
                     return NetworkInterface.GetAllNetworkInterfaces().SelectMany(
                         n => n.GetIPProperties().UnicastAddresses)
