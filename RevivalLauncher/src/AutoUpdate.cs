@@ -248,10 +248,10 @@ static class AutoUpdate
   internal static void Extract(string archive, string destination)
   {
     string root = Path.GetFullPath(destination);
-    using ZipArchiveReader zip = ZipArchiveReader.OpenRead(archive);
+    using ZipArchive zip = ZipFile.OpenRead(archive);
     // The sizes are added up, so a small download can't unpack into far more than an update needs.
     long unpacked = 0;
-    foreach (ZipEntryInfo entry in zip.Entries)
+    foreach (ZipArchiveEntry entry in zip.Entries)
     {
       // The sizes are added before any entry is skipped, so skipped entries still count toward the
       // 2 GB limit.

@@ -315,7 +315,7 @@ namespace RevivalLauncher
                     if (Directory.Exists(partial)) Directory.Delete(partial, true);
                     await DownloadAsync(settings, source.Url, zip, "Downloading " + what, progress);
                     // Only the listed files are taken from the archive.
-                    using (var archive = ZipArchiveReader.OpenRead(zip))
+                    using (var archive = ZipFile.OpenRead(zip))
                     {
                         var wanted = new Dictionary<string, (string Relative, string Sha256, long Size)>(StringComparer.Ordinal);
                         // Keys are the source's folder prefix plus the listed relative path,
@@ -445,7 +445,7 @@ namespace RevivalLauncher
         /// <remarks>A pack's names are relative and slashed; never outside the folder, whatever they claim</remarks>
         private static void Extract(string archive, string destination)
         {
-            using (var zip = ZipArchiveReader.OpenRead(archive))
+            using (var zip = ZipFile.OpenRead(archive))
                 foreach (var entry in zip.Entries)
                 {
                     var name = entry.FullName.Replace('\\', '/');

@@ -318,14 +318,14 @@ internal static class Updater
     private static void Extract(string archive, string destination, CancellationToken cancel)
     {
         destination = Path.GetFullPath(destination);
-        using (ZipArchiveReader zip = ZipArchiveReader.OpenRead(archive))
+        using (ZipArchive zip = ZipFile.OpenRead(archive))
         {
             // Limits the total unpacked size to about 3 GB, whatever the compressed size is.
             if (zip.Entries.Sum(e => e.Length) > 3000000000L)
             {
                 throw new InvalidDataException("The update is too big.");
             }
-            foreach (ZipEntryInfo entry in zip.Entries)
+            foreach (ZipArchiveEntry entry in zip.Entries)
             {
                 cancel.ThrowIfCancellationRequested();
                 string name = entry.FullName.Replace('\\', '/');
