@@ -172,14 +172,14 @@ public sealed class GamesView : UserControl
         // The thumbnail keeps a 150:94 aspect ratio; for the default width 150 it is 94 pixels
         // high and the tile is 94 + 74 = 168 high, the 74 holding three labels and the play
         // button.
-        int picture = width * 94 / 150;
-        Panel tile = Ui.At(new Panel { Margin = new Padding(5) }, 0, 0, width, picture + 74);
+        int thumbHeight = width * 94 / 150;
+        Panel tile = Ui.At(new Panel { Margin = new Padding(5) }, 0, 0, width, thumbHeight + 74);
         PictureBox thumb = Ui.At(new PictureBox
         {
             SizeMode = PictureBoxSizeMode.Zoom,
             BackColor = Color.Gainsboro,
             Cursor = Cursors.Hand,
-        }, 0, 0, width, picture);
+        }, 0, 0, width, thumbHeight);
         thumb.Click += (_, _) => OpenWebsite(settings, $"Place.aspx?id={game.Id}", Say);
         ToolTip tip = new ToolTip();
         tip.SetToolTip(thumb, "See this game on the website");
@@ -195,13 +195,13 @@ public sealed class GamesView : UserControl
         }
 
         tile.Controls.Add(thumb);
-        tile.Controls.Add(Ui.At(new Label { Text = game.Name, Font = new Font("Segoe UI", 8.25F, FontStyle.Bold), AutoEllipsis = true }, 0, picture + 2, width, 16));
+        tile.Controls.Add(Ui.At(new Label { Text = game.Name, Font = new Font("Segoe UI", 8.25F, FontStyle.Bold), AutoEllipsis = true }, 0, thumbHeight + 2, width, 16));
         // Status priority: no host online, then players present, then a running server, then the
         // visit count. Available is compared with false so that a null value still counts as
         // available.
-        tile.Controls.Add(Ui.At(new Label { Text = game.Available == false ? $"No {game.Client} host online" : game.Playing > 0 ? $"{game.Playing} playing" : game.Running ? "Server online" : $"{game.Visits:N0} visits", ForeColor = game.Available == false ? Color.DarkRed : game.Playing > 0 || game.Running ? Color.FromArgb(26, 138, 26) : Color.DimGray, AutoEllipsis = true }, 0, picture + 18, width, 15));
-        tile.Controls.Add(Ui.At(new Label { Text = $"By {game.Creator} · {game.Client}", ForeColor = Color.DimGray, AutoEllipsis = true }, 0, picture + 33, width, 15));
-        Button play = Ui.At(PlayButton("Play"), 0, picture + 49, width, 24);
+        tile.Controls.Add(Ui.At(new Label { Text = game.Available == false ? $"No {game.Client} host online" : game.Playing > 0 ? $"{game.Playing} playing" : game.Running ? "Server online" : $"{game.Visits:N0} visits", ForeColor = game.Available == false ? Color.DarkRed : game.Playing > 0 || game.Running ? Color.FromArgb(26, 138, 26) : Color.DimGray, AutoEllipsis = true }, 0, thumbHeight + 18, width, 15));
+        tile.Controls.Add(Ui.At(new Label { Text = $"By {game.Creator} · {game.Client}", ForeColor = Color.DimGray, AutoEllipsis = true }, 0, thumbHeight + 33, width, 15));
+        Button play = Ui.At(PlayButton("Play"), 0, thumbHeight + 49, width, 24);
         if (game.Available == false)
         {
             play.Enabled = false;
